@@ -1063,7 +1063,7 @@ internal sealed class BladeFx
         };
         var renderer = source.GetComponent<ParticleSystemRenderer>();
         renderer.sharedMaterial = dark ? cinderMaterial : sparkMaterial;
-        renderer.renderMode = ParticleSystemRenderMode.StretchedBillboard;
+        renderer.renderMode = ParticleSystemRenderMode.Stretch;
         renderer.lengthScale = 1.8f;
         renderer.velocityScale = .035f;
         renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

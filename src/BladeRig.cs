@@ -72,7 +72,7 @@ internal sealed class BladeRig
     if(input.BaseStream.Position != input.BaseStream.Length) throw new InvalidDataException("Unexpected bytes after the Blade rig clips");
   }
 
-  internal BladeVisual Attach(Transform parent, bool lobby, int layer, float nativeHeight)
+  internal BladeVisual Attach(Transform parent, bool lobby, int layer, float nativeHeight = 0)
   {
     var root = new GameObject("Blade visual");
     root.transform.SetParent(parent,false);

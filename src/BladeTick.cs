@@ -22,7 +22,7 @@ public sealed class BladeTick : MonoBehaviour
     /// If the same player is added again, the dictionary entry is replaced, but the earlier Actors
     /// entry stays until its root or player is gone.
     /// </summary>
-    internal static void Add(BladeRig.BladeVisual visual, CharManager player)
+    internal static void Add(BladeRig.BladeVisual visual, CharManager player = null)
     {
         var fighter = player != null ? new BladeFighter(player, visual) : null;
         Actors.Add((visual, fighter));

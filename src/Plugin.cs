@@ -344,21 +344,26 @@ public sealed class Plugin : BasePlugin
         fighter?.CancelUltimate(reason);
     }
 
-    [HarmonyPrefix, HarmonyPatch(typeof(GatekeeperCharacterMovement), nameof(GatekeeperCharacterMovement.Move), typeof(Vector3), typeof(float))]
-    static void ApplyBladeUltimateVelocity(GatekeeperCharacterMovement __instance, ref Vector3 __0, float __1, out UltimateMoveStep __state)
+    // Harmony keeps one __state slot per patch class and original, so the ultimate's Move pair
+    // sits in its own class and never shares the lunge pair's slot.
+    static class UltimateMovePatches
     {
-        __state = default;
-        if (!BladeFighter.UltimateMovers.TryGetValue(__instance.GetInstanceID(), out var fighter)) return;
-        // The start position is kept only while the path is being collected. Otherwise the state
-        // stays default and the postfix's null Fighter skips recording.
-        if (fighter.CollectingUltimatePath) __state = new UltimateMoveStep { Fighter = fighter, From = __instance.GetPosition() };
-        __0 = fighter.UltimateVelocity(__0, __1 > 0 ? __1 : Time.deltaTime);
-    }
+        [HarmonyPrefix, HarmonyPatch(typeof(GatekeeperCharacterMovement), nameof(GatekeeperCharacterMovement.Move), typeof(Vector3), typeof(float))]
+        static void ApplyBladeUltimateVelocity(GatekeeperCharacterMovement __instance, ref Vector3 __0, float __1, out UltimateMoveStep __state)
+        {
+            __state = default;
+            if (!BladeFighter.UltimateMovers.TryGetValue(__instance.GetInstanceID(), out var fighter)) return;
+            // The start position is kept only while the path is being collected. Otherwise the state
+            // stays default and the postfix's null Fighter skips recording.
+            if (fighter.CollectingUltimatePath) __state = new UltimateMoveStep { Fighter = fighter, From = __instance.GetPosition() };
+            __0 = fighter.UltimateVelocity(__0, __1 > 0 ? __1 : Time.deltaTime);
+        }
 
-    [HarmonyPostfix, HarmonyPatch(typeof(GatekeeperCharacterMovement), nameof(GatekeeperCharacterMovement.Move), typeof(Vector3), typeof(float))]
-    static void RecordBladeUltimateMovement(GatekeeperCharacterMovement __instance, UltimateMoveStep __state)
-    {
-        __state.Fighter?.RecordUltimateMovement(__state.From, __instance.GetPosition());
+        [HarmonyPostfix, HarmonyPatch(typeof(GatekeeperCharacterMovement), nameof(GatekeeperCharacterMovement.Move), typeof(Vector3), typeof(float))]
+        static void RecordBladeUltimateMovement(GatekeeperCharacterMovement __instance, UltimateMoveStep __state)
+        {
+            __state.Fighter?.RecordUltimateMovement(__state.From, __instance.GetPosition());
+        }
     }
 
     struct BasicLungeStep { public BladeFighter Fighter; public Vector3 NativeVelocity; }
@@ -377,8 +382,9 @@ public sealed class Plugin : BasePlugin
         rig = new BladeRig(Path.Combine(d, "assets", "blade.rig"));
         BindCombatSettings();
         AddComponent<BladeTick>();
-        // Only the patch attributes declared in this class are applied.
+        // Only the patch attributes declared in this class and in UltimateMovePatches are applied.
         new Harmony("ralbenix_inc.blade.alpha").PatchAll(typeof(Plugin));
+        new Harmony("ralbenix_inc.blade.alpha").PatchAll(typeof(UltimateMovePatches));
         log.LogInfo($"Blade loaded: app={Application.version} unity={Application.unityVersion}, enum {(int)BladeType}, asset id {BladeId}");
     }
 
