@@ -179,7 +179,7 @@ namespace UnityEngine
             };
             for (var type = from.GetType(); type != typeof(Il2CppObjectBase); type = type.BaseType)
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!field.IsNotSerialized) field.SetValue(to, Map(field.GetValue(from)));
+                    if ((field.Attributes & FieldAttributes.NotSerialized) == 0) field.SetValue(to, Map(field.GetValue(from)));
         }
     }
 
