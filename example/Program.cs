@@ -1,11 +1,59 @@
 // The start: plays the hosts' part. As the game it sets its version, as the mod loader it creates
-// the plug-in class and calls Load, then as the game it steps frames.
+// the plug-in class and calls Load, then as the game it makes its calls in order and prints each
+// outcome. The stand-in world it plays in is built by stubs/Game/World.cs.
 using System.Reflection;
 using BepInEx.Unity.IL2CPP;
+using Gatekeeper.CameraScripts.HUD.SkillPanelStuff;
+using Gatekeeper.Char_Scripts.General;
+using Gatekeeper.General.SaveLoad;
+using Gatekeeper.Infrastructure.Providers.InfoProviders;
+using Gatekeeper.Network.GameLobby;
+using I2.Loc;
+using StandIns;
 using UnityEngine;
+
+const CharacterType Blade = (CharacterType)77;
+static void Say(string text) => Console.WriteLine("Game: " + text);
 
 Application.version = "1.2.0.30";
 Application.unityVersion = "2022.3.21f1";
 IL2CPPChainloader.LoadPlugin(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "BladeAlpha.dll")));
+
+// The main menu.
+var world = GameWorld.Build();
+world.Database.Setup();
+var heroes = DatabaseInfoProvider.Gatekeepers;
+var blade = heroes.GetCharacterByType(Blade);
+Say($"database: {heroes.PlayableCharacterInfos.Count} heroes; type 77 is {blade.Id}, unlocked={heroes.IsUnlocked(blade)}, " +
+    $"health={blade.Stats[Gatekeeper.CameraScripts.HUD.EvolutionPanel.EvolutionStatSelector.StatType.Health].ValueBase}, " +
+    $"cooldowns={string.Join("/", Enumerable.Range(1, 4).Select(slot => blade.SkillInfos[(SkillType)slot].SkillInfo.CooldownTime))}");
+
+world.Selector.gameObject.SetActive(true);
+var cards = Enumerable.Range(0, world.Selector.CharacterSelectorCards.Count).Select(index => world.Selector.CharacterSelectorCards[index]).ToList();
+var card = cards.Last();
+Say($"selector cards: {string.Join(", ", cards.Select(item => $"{item.name}(unlocked={item.IsUnlocked})"))}; Blade's icon={card.characterIcon.sprite.name}");
+Say($"texts: {LocalizationManager.GetTranslation("blade.name")}: {LocalizationManager.GetTranslation("blade.skill2.description")}");
+
+world.Selector.Select(card);
+Say($"selected {world.Selector.SelectedCard.CharacterInfo.Id}; details show \"{world.Detail.characterNameText.text}\"; " +
+    $"temporary skin left={SaveLoadManager.DataSave.SelectedSkins.ContainsKey(Blade)}, statue left={DatabaseInfoProvider.OmniStatues.StatueInfos.ContainsKey(Blade)}");
+
+world.Menu.SetupMenu();
+Say($"Blade spawns from {blade.characterPrefab.name}; Hybrid still from {world.Hybrid.characterPrefab.name}");
+
+world.Menu.UpdatePlayerAndCharacterInfo(new NetworkLobbyPlayerData { PlayerPanelIndex = 0, CharacterIndex = (int)CharacterType.Hybrid }, false);
+world.Menu.UpdatePlayerAndCharacterInfo(new NetworkLobbyPlayerData { PlayerPanelIndex = 1, CharacterIndex = 77 }, true);
+Engine.Run(1.5f);
+var slot = world.Spawner.spawnPoints[1];
+Say($"lobby slot 1 holds {string.Join(", ", slot.GetComponentsInChildren<Renderer>(true).Select(item => $"{item.name}(visible={item.isVisible})"))}");
+world.Spawner.RemoveCharacter(1);
+Engine.Step(1 / 60f);
+Say($"slot 1 after removal holds {slot.GetComponentsInChildren<Transform>(true).Count() - 1} objects");
+
+// A run, and its results panel.
+var player = world.StartRun(Blade);
 Engine.Run(1f);
-Console.WriteLine($"Game: {Time.frameCount} frames stepped, t={Time.time:F2}s");
+player.OwnerHandleOnGameOver();
+world.Results._selectedCharacter = player;
+world.Results.FillInfo();
+Say($"results: name=\"{world.Results.characterNameText.text}\", portrait={world.Results.characterPortrait.sprite?.name}");
