@@ -8,6 +8,7 @@ using Gatekeeper.Char_Scripts.General;
 using Gatekeeper.General.SaveLoad;
 using Gatekeeper.Infrastructure.Providers.InfoProviders;
 using Gatekeeper.Network.GameLobby;
+using Gatekeeper.Utility;
 using I2.Loc;
 using StandIns;
 using UnityEngine;
@@ -50,9 +51,27 @@ world.Spawner.RemoveCharacter(1);
 Engine.Step(1 / 60f);
 Say($"slot 1 after removal holds {slot.GetComponentsInChildren<Transform>(true).Count() - 1} objects");
 
-// A run, and its results panel.
+// A run: the body appears, moves and fights.
 var player = world.StartRun(Blade);
+var figure = Resources.FindObjectsOfTypeAll<Transform>().Single(node => node.name == "Blade gameplay visual");
+world.Appear(player, cameraHandoff: true);
+Engine.Run(3f);
+Say($"Blade's body at {player.transform.position}; figure {figure.name} at {figure.transform.position}, scale {figure.transform.localScale.x:F2}");
+player.MovementInput = Vector3.right;
 Engine.Run(1f);
+player.MovementInput = Vector3.zero;
+Engine.Step(1 / 60f);
+Say($"after a second of walking: body at {player.transform.position}, figure at {figure.transform.position}");
+
+player.TakeDamage(world.AddEnemy(player.transform.position + Vector3.forward * 2), 1000, DamageType.Melee, false, false, false);
+Engine.Run(.5f);
+Say($"a lethal hit: alive={player.IsActiveAndAlive}, health={player.Data.HealthData.CurrentHealth}");
+player.Revive();
+world.Camera.OwnerHandleOnEndAppearOrResurrect();
+Engine.Run(.5f);
+Say($"revived: alive={player.IsActiveAndAlive}, health={player.Data.HealthData.CurrentHealth}");
+
+// The run ends.
 player.OwnerHandleOnGameOver();
 world.Results._selectedCharacter = player;
 world.Results.FillInfo();

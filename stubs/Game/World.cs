@@ -210,7 +210,7 @@ namespace StandIns
                 body.gameObject.AddComponent(part);
             player.PlayableCharacterInfo = hero;
             player.charRig = Node("Rig", body);
-            player.CharMesh = Body(player.charRig, 3.96f);
+            player.CharMesh = Body(player.charRig, 3.3f);
             Body(Node("Weapon", player.charRig, position: new Vector3(.6f, 1, 0)), .8f);
             hero.characterPrefab = container.gameObject;
             return hero;
