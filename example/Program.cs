@@ -9,6 +9,8 @@ using Gatekeeper.General.SaveLoad;
 using Gatekeeper.Infrastructure.Providers.InfoProviders;
 using Gatekeeper.Network.GameLobby;
 using Gatekeeper.Utility;
+using Gatekeeper.General.InputSystem;
+using Gatekeeper.General.InputSystem.Enums;
 using I2.Loc;
 using StandIns;
 using UnityEngine;
@@ -62,6 +64,20 @@ Engine.Run(1f);
 player.MovementInput = Vector3.zero;
 Engine.Step(1 / 60f);
 Say($"after a second of walking: body at {player.transform.position}, figure at {figure.transform.position}");
+
+// Skill 1, Fan Slash: enemies ahead and behind, Attack held for a combo.
+var origin = player.transform.position;
+var ahead = world.AddEnemy(origin + new Vector3(0, 0, 3));
+var behind = world.AddEnemy(origin + new Vector3(0, 0, -3));
+var cup = world.AddCup(origin + new Vector3(1.5f, 0, 2));
+player.playableCharacterMain.Skills.UseFirstSkill();
+Engine.Run(1f);
+Say($"Fan Slash: enemy ahead {ahead.CurrentHealth}, behind {behind.CurrentHealth}, cup {cup.Health}; Blade lunged to {player.transform.position}");
+GameplayInputManager.SetButton(ActionName.Attack, true);
+Engine.Run(1f);
+GameplayInputManager.SetButton(ActionName.Attack, false);
+Engine.Run(1f);
+Say($"a held combo: enemy ahead {ahead.CurrentHealth}, behind {behind.CurrentHealth}");
 
 player.TakeDamage(world.AddEnemy(player.transform.position + Vector3.forward * 2), 1000, DamageType.Melee, false, false, false);
 Engine.Run(.5f);

@@ -34,6 +34,33 @@ internal static class Run
     /// <summary>A setting of the plug-in's config file, as the player would edit it.</summary>
     internal static ConfigEntry<T> Setting<T>(string section, string key) => Host.Load().Plugin.Config.Bind(section, key, default(T), "");
 
+    /// <summary>Steps frames of 1/60 s, listing each clip the figure plays, in order.</summary>
+    internal static List<string> Clips(BladeRig.BladeVisual figure, float seconds)
+    {
+        var clips = new List<string> { figure.Clip };
+        for (float elapsed = 0; elapsed < seconds; elapsed += 1 / 60f)
+        {
+            Engine.Step(1 / 60f);
+            if (clips[^1] != figure.Clip) clips.Add(figure.Clip);
+        }
+        return clips;
+    }
+
+    /// <summary>A seed whose first UnityEngine.Random.value passes the test; the generator is left seeded with it.</summary>
+    internal static void Seed(Func<float, bool> first)
+    {
+        int seed = 0;
+        do UnityEngine.Random.InitState(++seed); while (!first(UnityEngine.Random.value));
+        UnityEngine.Random.InitState(seed);
+    }
+
+    internal static void Traced(Action action)
+    {
+        var trace = Setting<bool>("Diagnostics", "LogCombat");
+        trace.Value = true;
+        try { action(); } finally { trace.Value = false; }
+    }
+
     internal static Transform[] Named(string name) =>
         Resources.FindObjectsOfTypeAll<Transform>().Where(node => node.name == name).ToArray();
 }

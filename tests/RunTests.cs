@@ -144,9 +144,7 @@ public class RunTests
     [Fact]
     public void TransitionsStopTheArrivalAndTheUltimate()
     {
-        var trace = Setting<bool>("Diagnostics", "LogCombat");
-        trace.Value = true;
-        try
+        Traced(() =>
         {
             foreach (var (reason, call) in new (string, Action<CharManager>)[]
                      {
@@ -164,8 +162,7 @@ public class RunTests
                 Assert.True(blade.Data.CanTakeDamage);
                 Assert.Empty(Named("Blade Arrival"));
             }
-        }
-        finally { trace.Value = false; }
+        });
 
         // A body gone from the world is dropped, and its figure with it.
         var (_, player) = Start();
