@@ -79,6 +79,15 @@ GameplayInputManager.SetButton(ActionName.Attack, false);
 Engine.Run(1f);
 Say($"a held combo: enemy ahead {ahead.CurrentHealth}, behind {behind.CurrentHealth}");
 
+// Skill 2, Holographic Counter: an enemy in front strikes into the guard.
+var striker = world.AddEnemy(player.transform.position + new Vector3(0, 0, 2.5f));
+player.playableCharacterMain.Skills.UseSecondSkill();
+Engine.Run(1f);
+float before = player.Data.HealthData.CurrentHealth;
+striker.Attack(player, 30);
+Engine.Run(1f);
+Say($"Counter: Blade's health {before} -> {player.Data.HealthData.CurrentHealth} after a 30 hit; striker {striker.CurrentHealth}, pushed to {striker.transform.position}; behind {behind.CurrentHealth}");
+
 player.TakeDamage(world.AddEnemy(player.transform.position + Vector3.forward * 2), 1000, DamageType.Melee, false, false, false);
 Engine.Run(.5f);
 Say($"a lethal hit: alive={player.IsActiveAndAlive}, health={player.Data.HealthData.CurrentHealth}");
