@@ -88,6 +88,17 @@ striker.Attack(player, 30);
 Engine.Run(1f);
 Say($"Counter: Blade's health {before} -> {player.Data.HealthData.CurrentHealth} after a 30 hit; striker {striker.CurrentHealth}, pushed to {striker.transform.position}; behind {behind.CurrentHealth}");
 
+// Skill 3, Ghost Step: a cut toward the aim, then a phased retreat.
+player.PlaneRay.Look = Vector3.right;
+var target = world.AddEnemy(player.transform.position + new Vector3(3, 0, 0));
+var start = player.transform.position;
+player.playableCharacterMain.Skills.UseThirdSkill();
+Engine.Run(1.3f);
+target.Attack(player, 40);
+Say($"Ghost Step: target {target.CurrentHealth}; Blade retreated {start} -> {player.transform.position}, health {player.Data.HealthData.CurrentHealth} after a 40 hit while phased");
+Engine.Run(2f);
+player.PlaneRay.Look = Vector3.forward;
+
 player.TakeDamage(world.AddEnemy(player.transform.position + Vector3.forward * 2), 1000, DamageType.Melee, false, false, false);
 Engine.Run(.5f);
 Say($"a lethal hit: alive={player.IsActiveAndAlive}, health={player.Data.HealthData.CurrentHealth}");

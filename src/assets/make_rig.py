@@ -73,7 +73,7 @@ clips = [("Lobby", 31, 0), ("LobbySelect", 31, 0), ("Walk", 25, 0)] + \
         [(f"Sprint{i}", 21, 0) for i in range(8)] + \
         [("Draw", 8, 1), ("BasicIn", 10, 0), ("BasicRight", 24, 1), ("BasicLeft", 24, -1),
          ("BasicOutLeft", 12, 0), ("BasicOutRight", 12, 0), ("Sheathe", 16, 0),
-         ("CounterMiss", 96, 0), ("CounterHit", 70, 1), ("Ghost", 56, 1), ("UltIn", 16, 0),
+         ("CounterMiss", 96, 0), ("CounterHit", 70, 1), ("Ghost", 90, 1), ("UltIn", 16, 0),
          ("UltRight", 22, 1), ("UltLeft", 22, -1), ("UltFinal", 22, 1), ("UltOut", 12, 0), ("Death", 30, 0)]
 hip = ((-.2, .95, .05), quat((1, 0, 0), -100))  # left hip, pointing back and slightly down
 put("i", len(clips))
