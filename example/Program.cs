@@ -99,6 +99,15 @@ Say($"Ghost Step: target {target.CurrentHealth}; Blade retreated {start} -> {pla
 Engine.Run(2f);
 player.PlaneRay.Look = Vector3.forward;
 
+// Skill 4, Triple Dash: three dashes through the enemies on the path, whose wounds then bleed.
+var path = Enumerable.Range(1, 3).Select(leg => world.AddEnemy(player.transform.position + new Vector3(0, 0, 17.5f * leg - 9), 200)).ToArray();
+player.playableCharacterMain.Skills.UseFourthSkill();
+for (int second = 1; second <= 4; second++)
+{
+    Engine.Run(1f);
+    Say($"Triple Dash +{second}s: enemies on the path {string.Join(", ", path.Select(enemy => enemy.CurrentHealth))}; Blade at {player.transform.position}");
+}
+
 player.TakeDamage(world.AddEnemy(player.transform.position + Vector3.forward * 2), 1000, DamageType.Melee, false, false, false);
 Engine.Run(.5f);
 Say($"a lethal hit: alive={player.IsActiveAndAlive}, health={player.Data.HealthData.CurrentHealth}");
