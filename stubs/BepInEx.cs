@@ -53,14 +53,7 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(string section, string key, T defaultValue, string description, T value)
-        {
-            Section = section; Key = key; DefaultValue = defaultValue; Description = description; Value = value;
-        }
-        public string Section { get; }
-        public string Key { get; }
-        public T DefaultValue { get; }
-        public string Description { get; }
+        internal ConfigEntry(T value) => Value = value;
         /// <summary>The player's setting; the host may change it while running.</summary>
         public T Value { get; set; }
     }
@@ -90,8 +83,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath => path;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             if (entries.TryGetValue((section, key), out var existing)) return (ConfigEntry<T>)existing;
@@ -99,7 +90,7 @@ namespace BepInEx.Configuration
             if (stored.TryGetValue((section, key), out var text))
                 try { value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text); }
                 catch (Exception) { value = defaultValue; }
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description, value);
+            var entry = new ConfigEntry<T>(value);
             entries.Add((section, key), entry);
             bound.Add((section, key, () =>
                 $"## {description}\n# Setting type: {typeof(T).Name}\n# Default value: {Format(defaultValue)}\n{key} = {Format(entry.Value)}\n"));

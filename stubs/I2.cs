@@ -28,13 +28,11 @@ namespace I2.Loc
 
     public sealed class LanguageData
     {
-        public string Name { get; set; }
         public string Code { get; set; }
     }
 
     public sealed class TermData
     {
-        public string Term { get; set; }
         public Il2CppStringArray Languages { get; set; }
     }
 
@@ -49,7 +47,7 @@ namespace I2.Loc
         public TermData AddTerm(string term)
         {
             if (!terms.TryGetValue(term, out var data))
-                terms.Add(term, data = new TermData { Term = term, Languages = new Il2CppStringArray(mLanguages.Count) });
+                terms.Add(term, data = new TermData { Languages = new Il2CppStringArray(mLanguages.Count) });
             return data;
         }
 

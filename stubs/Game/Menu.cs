@@ -45,7 +45,6 @@ namespace Gatekeeper.MainMenuScripts.Database
         public string _Id_k__BackingField;
         public Sprite _DatabaseIcon_k__BackingField;
         public string Id => _Id_k__BackingField;
-        public Sprite DatabaseIcon => _DatabaseIcon_k__BackingField;
     }
 
     public class CharacterSkillInfo : ScriptableObject

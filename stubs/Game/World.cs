@@ -65,8 +65,8 @@ namespace StandIns
             world.assets.gameObject.SetActive(false);
 
             world.Locale = new LanguageSourceData();
-            world.Locale.mLanguages.Add(new LanguageData { Name = "English", Code = "en" });
-            world.Locale.mLanguages.Add(new LanguageData { Name = "Russian", Code = "ru" });
+            world.Locale.mLanguages.Add(new LanguageData { Code = "en" });
+            world.Locale.mLanguages.Add(new LanguageData { Code = "ru" });
             LocalizationManager.Sources.Clear();
             LocalizationManager.Sources.Add(new LanguageSourceData());
             LocalizationManager.Sources.Add(world.Locale);

@@ -130,7 +130,6 @@ namespace UnityEngine
 
         public bool HasProperty(int nameID) => values.ContainsKey(nameID);
         public Color GetColor(int nameID) => values.TryGetValue(nameID, out var value) && value is Color color ? color : default;
-        public float GetFloat(string name) => values.TryGetValue(Shader.PropertyToID(name), out var value) && value is float number ? number : 0;
         public Texture GetTexture(string name) => values.GetValueOrDefault(Shader.PropertyToID(name)) as Texture;
         public void SetColor(int nameID, Color value) => values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
@@ -139,7 +138,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) => tags[tag] = val;
     }
 
@@ -147,7 +145,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, Color> colors = new();
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
-        public Color GetColor(int nameID) => colors.GetValueOrDefault(nameID);
     }
 
     public class Texture : Object
@@ -187,12 +184,9 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
-            new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            new() { texture = texture };
     }
 
     public class Renderer : Component
@@ -202,7 +196,7 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public MaterialPropertyBlock PropertyBlock { get; private set; }
+        private MaterialPropertyBlock block;
         public Il2CppReferenceArray<Material> sharedMaterials
         {
             get => (Material[])materials.Clone();
@@ -219,7 +213,7 @@ namespace UnityEngine
         public Bounds bounds => LocalBounds.Transformed(BoundsSpace.localToWorldMatrix);
         private protected virtual Bounds LocalBounds => default;
         private protected virtual Transform BoundsSpace => transform;
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => PropertyBlock = properties;
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties;
     }
 
     public sealed class MeshFilter : Component
@@ -271,12 +265,12 @@ namespace UnityEngine
 
     public sealed class Gradient
     {
-        public GradientColorKey[] colorKeys { get; private set; } = Array.Empty<GradientColorKey>();
-        public GradientAlphaKey[] alphaKeys { get; private set; } = Array.Empty<GradientAlphaKey>();
+        private GradientColorKey[] colors = Array.Empty<GradientColorKey>();
+        private GradientAlphaKey[] alphas = Array.Empty<GradientAlphaKey>();
         public void SetKeys(Il2CppStructArray<GradientColorKey> colorKeys, Il2CppStructArray<GradientAlphaKey> alphaKeys)
         {
-            this.colorKeys = (GradientColorKey[])colorKeys;
-            this.alphaKeys = (GradientAlphaKey[])alphaKeys;
+            colors = (GradientColorKey[])colorKeys;
+            alphas = (GradientAlphaKey[])alphaKeys;
         }
     }
 
