@@ -65,8 +65,8 @@ namespace BepInEx.Configuration
         private readonly string path;
         private readonly BepInPlugin owner;
         private readonly Dictionary<(string, string), string> stored = new();
-        private readonly List<(string Section, string Key, Func<string> Text)> bound = new();
-        private readonly Dictionary<(string, string), object> entries = new();
+        /// <summary>Bound settings in the order bound, each with how it is written to the file.</summary>
+        private readonly List<(string Section, string Key, object Entry, Func<string> Text)> bound = new();
 
         public ConfigFile(string path, BepInPlugin owner)
         {
@@ -85,14 +85,14 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (entries.TryGetValue((section, key), out var existing)) return (ConfigEntry<T>)existing;
+            var existing = bound.Find(item => item.Section == section && item.Key == key);
+            if (existing.Entry != null) return (ConfigEntry<T>)existing.Entry;
             T value = defaultValue;
             if (stored.TryGetValue((section, key), out var text))
                 try { value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text); }
                 catch (Exception) { value = defaultValue; }
             var entry = new ConfigEntry<T>(value);
-            entries.Add((section, key), entry);
-            bound.Add((section, key, () =>
+            bound.Add((section, key, entry, () =>
                 $"## {description}\n# Setting type: {typeof(T).Name}\n# Default value: {Format(defaultValue)}\n{key} = {Format(entry.Value)}\n"));
             Save();
             return entry;

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSystem.Collections.Generic;
@@ -83,6 +82,7 @@ namespace UnityEngine
 
         internal static void DestroyPending()
         {
+            if (Pending.Count == 0) return;
             while (Pending.Count > 0)
             {
                 var batch = Pending.ToArray();
