@@ -76,7 +76,7 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly System.Collections.Generic.List<T> items = new();
         public int Count => items.Count;
-        public T this[int index] { get => items[index]; set => items[index] = value; }
+        public T this[int index] => items[index];
         public void Add(T item) => items.Add(item);
         public bool Remove(T item) => items.Remove(item);
         public void Clear() => items.Clear();
@@ -111,7 +111,7 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> items = new();
         public int Count => items.Count;
         /// <summary>Reading a missing key throws, as the runtime's dictionary does.</summary>
-        public TValue this[TKey key] { get => items[key]; set => items[key] = value; }
+        public TValue this[TKey key] => items[key];
         public void Add(TKey key, TValue value) => items.Add(key, value);
         public bool ContainsKey(TKey key) => items.ContainsKey(key);
         public bool Remove(TKey key) => items.Remove(key);

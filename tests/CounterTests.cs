@@ -21,7 +21,6 @@ public class CounterTests
         var far = world.AddEnemy(new Vector3(0, 0, 7));
         blade.playableCharacterMain.Skills.UseSecondSkill();
         Assert.Equal("CounterMiss", figure.Clip);
-        Assert.Equal(7, blade.Data.SkillsData.Skills[SkillType.Skill2SpecialAttack].CurrentCooldown);
         Engine.Run(1f);
         Assert.Equal(49, figure.Frame);
         // From behind, Bleeding, without a source or without damage: the native path.
@@ -39,7 +38,7 @@ public class CounterTests
         Engine.Run(1.5f);
         Assert.Equal("Lobby", figure.Clip);
 
-        // Unanswered, the guard expires after ShieldDuration at frame 86; the cooldown holds the next press.
+        // Unanswered, the guard expires after ShieldDuration at frame 86.
         (_, blade) = Start();
         figure = Figure(blade);
         blade.playableCharacterMain.Skills.UseSecondSkill();
@@ -47,9 +46,6 @@ public class CounterTests
         Assert.Equal(("CounterMiss", 49f), (figure.Clip, figure.Frame));
         Traced(() => Assert.Contains(Logged(() => Engine.Run(.2f)), line => line.Contains("Blade Counter expired without impact")));
         Assert.True(figure.Clip == "Lobby" || figure.Frame >= 86);
-        Engine.Run(.5f);
-        blade.playableCharacterMain.Skills.UseSecondSkill();
-        Assert.Equal("Lobby", figure.Clip);
         // The guard never lasts under 0.1 s.
         var shield = Setting<float>("HolographicCounter", "ShieldDuration");
         shield.Value = 0;

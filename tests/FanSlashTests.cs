@@ -3,6 +3,7 @@ using Gatekeeper.Enemy.Base.StatusEffects;
 using Gatekeeper.Enemy.Base.StatusEffects.Bleeding;
 using Gatekeeper.General.InputSystem;
 using Gatekeeper.General.InputSystem.Enums;
+using Gatekeeper.Infrastructure.Providers.InfoProviders;
 using Gatekeeper.StatusEffects;
 using UnityEngine;
 using Xunit;
@@ -139,9 +140,10 @@ public class FanSlashTests
             Assert.NotEqual("Lobby", PressAfter(1f));
             Assert.Equal("Lobby", PressAfter(1f));
             Assert.NotEqual("Lobby", PressAfter(1.1f));
+            // The database shows a negative cooldown as 0.
             cooldown.Value = -3;
-            Assert.NotEqual("Lobby", PressAfter(2.1f));
-            Assert.NotEqual("Lobby", PressAfter(1f));
+            MenuTests.Menu();
+            Assert.Equal(0, DatabaseInfoProvider.Gatekeepers.GetCharacterByType(Blade).SkillInfos[(SkillType)1].SkillInfo.CooldownTime);
         }
         finally { cooldown.Value = 0; }
     }

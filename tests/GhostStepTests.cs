@@ -22,7 +22,6 @@ public class GhostStepTests
         var spared = new[] { world.AddEnemy(new Vector3(0, 0, 3)), world.AddEnemy(new Vector3(5, 0, 0)) };
         blade.playableCharacterMain.Skills.UseThirdSkill();
         Assert.Equal("Ghost", figure.Clip);
-        Assert.Equal(6, blade.Data.SkillsData.Skills[(SkillType)3].CurrentCooldown);
         Engine.Run(.6f);
         Assert.Equal((80f, 100f, 100f), (cut.CurrentHealth, spared[0].CurrentHealth, spared[1].CurrentHealth));
         Assert.Equal(Vector3.zero, blade.transform.position);

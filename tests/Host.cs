@@ -1,5 +1,5 @@
 // The hosts' part for the tests: the plug-in is loaded once per process, as the mod loader does,
-// after a first attempt on a game version it does not support; every log line is kept.
+// after attempts on an older and a newer game version it does not support; every log line is kept.
 using System.Reflection;
 using System.Text;
 using BepInEx;
@@ -29,9 +29,12 @@ internal static class Host
         string config = Path.Combine(Paths.ConfigPath, "ralbenix_inc.blade.alpha.cfg");
         Application.unityVersion = "2022.3.21f1";
 
-        Application.version = "1.2.0.29";
         int mark = Lines.Count;
-        IL2CPPChainloader.LoadPlugin(assembly);
+        foreach (var version in new[] { "1.2.0.29", "1.2.0.31" })
+        {
+            Application.version = version;
+            IL2CPPChainloader.LoadPlugin(assembly);
+        }
         var wrong = Lines.Since(mark);
         bool wrongConfig = File.Exists(config);
         int ticks = Resources.FindObjectsOfTypeAll<BladeTick>().Count();

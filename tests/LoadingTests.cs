@@ -11,9 +11,10 @@ public class LoadingTests
     public void LoadsOnlyOnTheSupportedGameVersion()
     {
         var start = Host.Load();
-        // 1.2.0.29: the warning and nothing else.
-        Assert.Contains(start.WrongVersionLog, line => line.Contains("[Warning:Blade Alpha] Blade expects Gatekeeper 1.2.0.30, running 1.2.0.29"));
-        Assert.Single(start.WrongVersionLog);
+        // 1.2.0.29 and 1.2.0.31: the warning and nothing else.
+        foreach (var version in new[] { "1.2.0.29", "1.2.0.31" })
+            Assert.Contains(start.WrongVersionLog, line => line.Contains("[Warning:Blade Alpha] Blade expects Gatekeeper 1.2.0.30, running " + version));
+        Assert.Equal(2, start.WrongVersionLog.Length);
         Assert.False(start.WrongVersionConfig);
         Assert.Equal(0, start.WrongVersionTicks);
         Assert.False(start.WrongVersionPatched);

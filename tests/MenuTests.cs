@@ -103,6 +103,8 @@ public class MenuTests
         Assert.StartsWith("Терпение самурая\n\n", LocalizationManager.GetTranslation("blade.skill2.upgrade3.description"));
         Assert.Equal("Клинок", LocalizationManager.GetTranslation("blade.name"));
         Assert.Equal(english["blade.skill3.name"], LocalizationManager.GetTranslation("blade.skill3.name"));
+        // A placeholder with no value is refused.
+        Assert.Throws<KeyNotFoundException>(() => BladeDescriptions.Render("{blade:unknown}", false, new Dictionary<string, float>()));
     }
 
     private static Dictionary<string, string> Read(string locale) => JsonSerializer.Deserialize<Dictionary<string, string>>(

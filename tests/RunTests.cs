@@ -6,6 +6,7 @@ using Gatekeeper.Char_Scripts.Hybrid;
 using Gatekeeper.General.InputSystem;
 using Gatekeeper.General.InputSystem.Enums;
 using Gatekeeper.Infrastructure.Providers.InfoProviders;
+using Gatekeeper.Network.Team;
 using FishNet;
 using UnityEngine;
 using Xunit;
@@ -201,18 +202,21 @@ public class RunTests
         Assert.Equal(1, hybrid.Data.HealthData.CurrentHealth);
 
         // A press reaches the fighter only for the owner, alive, in a run this process hosts alone.
-        (world, blade) = Start();
-        var figure = Figure(blade);
-        InstanceFinder.IsServerStarted = false;
-        var log = Logged(() =>
+        foreach (var (server, solo) in new[] { (false, true), (true, false) })
         {
-            blade.playableCharacterMain.Skills.UseSecondSkill();
-            blade.playableCharacterMain.Skills.UseThirdSkill();
-            Engine.Step(1 / 60f);
-        });
-        Assert.Single(log, line => line.Contains("[Warning:Blade Alpha] Blade 0.1 active skills are enabled only in verified local-host solo runs."));
-        Assert.Equal("Lobby", figure.Clip);
-        InstanceFinder.IsServerStarted = true;
+            (world, blade) = Start();
+            (InstanceFinder.IsServerStarted, TeamManager.IsSoloPlayer) = (server, solo);
+            var log = Logged(() =>
+            {
+                blade.playableCharacterMain.Skills.UseSecondSkill();
+                blade.playableCharacterMain.Skills.UseThirdSkill();
+                Engine.Step(1 / 60f);
+            });
+            Assert.Single(log, line => line.Contains("[Warning:Blade Alpha] Blade 0.1 active skills are enabled only in verified local-host solo runs."));
+            Assert.Equal("Lobby", Figure(blade).Clip);
+        }
+        (InstanceFinder.IsServerStarted, TeamManager.IsSoloPlayer) = (true, true);
+        var figure = Figure(blade);
         var remote = world.Level.Spawn(DatabaseInfoProvider.Gatekeepers.GetCharacterByType(Blade), Vector3.right * 6, false);
         remote.playableCharacterMain.Skills.UseSecondSkill();
         blade.ClientHandleDeath();

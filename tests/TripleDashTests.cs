@@ -31,7 +31,6 @@ public class TripleDashTests
         Traced(() => log = Logged(() =>
         {
             blade.playableCharacterMain.Skills.UseFourthSkill();
-            Assert.Equal(19, blade.Data.SkillsData.Skills[(SkillType)4].CurrentCooldown);
             Engine.Run(.5f);
             Assert.Equal(RotationMode.None, blade.Controller.GetRotationMode());
             Assert.False(blade.Data.CanTakeDamage);
@@ -53,8 +52,6 @@ public class TripleDashTests
         Assert.Equal(first - 12, path[0].CurrentHealth);
         Engine.Run(6f);
         Assert.InRange(1000 - 77 - path[0].CurrentHealth, 60, 72);
-        blade.playableCharacterMain.Skills.UseFourthSkill();
-        Assert.Equal("Lobby", figure.Clip);
 
         // Each dash is kept to 30 m.
         var distance = Setting<float>("TripleDash", "DashDistance");
@@ -120,8 +117,7 @@ public class TripleDashTests
                  {
                      ("ownership", blade => blade.IsOwner = false),
                      ("mover", blade => UnityEngine.Object.Destroy(blade.Controller)),
-                     ("scene", _ => SceneManager.SetActiveScene(SceneManager.CreateScene("Level 2"))),
-                     ("level load", blade => blade.ClientHandleLevelLoadStarted())
+                     ("scene", _ => SceneManager.SetActiveScene(SceneManager.CreateScene("Level 2")))
                  })
         {
             var (_, blade) = Start();

@@ -66,7 +66,7 @@ namespace UnityEngine
         {
             if (component is not Behaviour behaviour || component.destroyed) return;
             if (!behaviour.awoken) { behaviour.awoken = true; Message(behaviour, "Awake"); }
-            if (behaviour.enabled && behaviour.gameObject.activeInHierarchy) Message(behaviour, "OnEnable");
+            if (behaviour.gameObject.activeInHierarchy) Message(behaviour, "OnEnable");
         }
 
         /// <summary>Awake and OnEnable when an object becomes active in the hierarchy, OnDisable when it stops.</summary>
@@ -77,7 +77,7 @@ namespace UnityEngine
             foreach (var node in item.Subtree(true).Where(node => node.activeSelf).ToArray())
                 foreach (var component in node.components.ToArray())
                     if (active) Wake(component);
-                    else if (component is Behaviour { awoken: true, enabled: true } behaviour) Message(behaviour, "OnDisable");
+                    else if (component is Behaviour { awoken: true } behaviour) Message(behaviour, "OnDisable");
         }
 
         internal static void DestroyPending()
@@ -190,15 +190,13 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
-        /// <summary>Set by the host; the scaled clock stands still at 0.</summary>
-        public static float timeScale { get; set; } = 1;
 
         internal static void Advance(float elapsed)
         {
             frameCount++;
             unscaledDeltaTime = elapsed;
             unscaledTime += elapsed;
-            deltaTime = elapsed * timeScale;
+            deltaTime = elapsed;
             time += deltaTime;
         }
     }
@@ -219,8 +217,7 @@ namespace UnityEngine
 
     public static class Input
     {
-        /// <summary>Set by the host.</summary>
-        public static Vector3 mousePosition { get; set; }
+        public static Vector3 mousePosition { get; }
     }
 
     public class Camera : Behaviour
@@ -228,9 +225,9 @@ namespace UnityEngine
         public float fieldOfView = 60;
         public int pixelWidth = 1920, pixelHeight = 1080;
 
-        /// <summary>The first enabled camera in an active object, or null when the host made none.</summary>
+        /// <summary>The first camera in an active object, or null when the host made none.</summary>
         public static Camera main => Engine.GameObjects.Where(item => item.activeInHierarchy)
-            .Select(item => item.GetComponent<Camera>()).FirstOrDefault(camera => camera && camera.enabled);
+            .Select(item => item.GetComponent<Camera>()).FirstOrDefault(camera => camera);
 
         public Ray ScreenPointToRay(Vector3 pos)
         {
@@ -282,17 +279,16 @@ namespace UnityEngine.SceneManagement
 {
     public readonly struct Scene
     {
-        internal Scene(int handle, string name) { this.handle = handle; this.name = name; }
+        internal Scene(int handle) => this.handle = handle;
         public int handle { get; }
-        public string name { get; }
     }
 
     public static class SceneManager
     {
         private static int lastHandle = 1;
-        private static Scene active = new(1, "Boot");
+        private static Scene active = new(1);
         public static Scene GetActiveScene() => active;
-        public static Scene CreateScene(string name) => new(++lastHandle, name);
+        public static Scene CreateScene(string name) => new(++lastHandle);
         public static bool SetActiveScene(Scene scene) { active = scene; return true; }
         /// <summary>Loads a level in place of the current one: its objects are destroyed, except those kept.</summary>
         public static void LoadScene(string name)

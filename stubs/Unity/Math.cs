@@ -188,8 +188,6 @@ namespace UnityEngine
             float length = MathF.Sqrt(Dot(this, this));
             return length < 1e-10f ? identity : new Quaternion(x / length, y / length, z / length, w / length);
         }
-
-        public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
     }
 
     public struct Matrix4x4
@@ -271,7 +269,6 @@ namespace UnityEngine
         }
         public static Color operator *(Color a, float b) => new(a.r * b, a.g * b, a.b * b, a.a * b);
         public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public struct Color32

@@ -21,9 +21,6 @@ namespace UnityEngine
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
-        public override bool Equals(object other) => ReferenceEquals(this, other);
-        public override int GetHashCode() => id;
-        public override string ToString() => $"{name} ({GetType().Name})";
 
         /// <summary>True while the object exists and is not destroyed.</summary>
         public static implicit operator bool(Object exists) => exists is not null && !exists.destroyed;
@@ -136,19 +133,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         [NonSerialized] internal bool awoken;
-        private bool isEnabled = true;
-
-        public bool enabled
-        {
-            get => isEnabled;
-            set
-            {
-                if (isEnabled == value) return;
-                isEnabled = value;
-                if (awoken && gameObject && gameObject.activeInHierarchy) Engine.Message(this, value ? "OnEnable" : "OnDisable");
-            }
-        }
-        public bool isActiveAndEnabled => isEnabled && !destroyed && gameObject && gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => !destroyed && gameObject && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -202,7 +187,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
-        public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)

@@ -8,17 +8,17 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
     public enum TextureFormat { RGBA32 = 4 }
-    public enum SpriteMeshType { FullRect, Tight }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SpriteMeshType { FullRect }
+    public enum SkinQuality { Bone4 = 4 }
     public enum MeshTopology { Triangles = 0 }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemGradientMode { Color, Gradient }
+    public enum QueryTriggerInteraction { Collide = 2 }
+    public enum ParticleSystemRenderMode { Stretch = 1 }
+    public enum ParticleSystemSimulationSpace { World = 1 }
+    public enum ParticleSystemGradientMode { Gradient = 1 }
 
     public struct BoneWeight
     {
@@ -29,16 +29,14 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private Vector3[] points = Array.Empty<Vector3>(), normalList = Array.Empty<Vector3>();
-        private Vector2[] uvList = Array.Empty<Vector2>();
-        private Color[] colorList = Array.Empty<Color>();
         private int[][] submeshes = { Array.Empty<int>() };
         internal BoneWeight[] Weights = Array.Empty<BoneWeight>();
         internal Matrix4x4[] Bindposes = Array.Empty<Matrix4x4>();
 
         public Il2CppStructArray<Vector3> vertices { get => (Vector3[])points.Clone(); set => points = Copy(value); }
         public Il2CppStructArray<Vector3> normals { get => (Vector3[])normalList.Clone(); set => normalList = Copy(value); }
-        public Il2CppStructArray<Vector2> uv { set => uvList = Copy(value); }
-        public Il2CppStructArray<Color> colors { set => colorList = Copy(value); }
+        public Il2CppStructArray<Vector2> uv { set { } }
+        public Il2CppStructArray<Color> colors { set { } }
         public Il2CppStructArray<BoneWeight> boneWeights { set => Weights = Copy(value); }
         public Il2CppStructArray<Matrix4x4> bindposes { set => Bindposes = Copy(value); }
         /// <summary>Every submesh's triangles in one list; setting it leaves one submesh.</summary>
@@ -48,7 +46,6 @@ namespace UnityEngine
         public Bounds bounds { get; private set; }
         public int subMeshCount
         {
-            get => submeshes.Length;
             set => submeshes = Enumerable.Range(0, value).Select(index => index < submeshes.Length ? submeshes[index] : Array.Empty<int>()).ToArray();
         }
 
@@ -64,14 +61,12 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
         public void SetVertices(Il2CppStructArray<Vector3> inVertices, int start, int length) => points = inVertices.Items[start..(start + length)];
-        public void SetColors(Il2CppStructArray<Color> inColors, int start, int length) => colorList = inColors.Items[start..(start + length)];
-        public void SetUVs(int channel, Il2CppStructArray<Vector2> uvs, int start, int length) => uvList = uvs.Items[start..(start + length)];
+        public void SetColors(Il2CppStructArray<Color> inColors, int start, int length) { }
+        public void SetUVs(int channel, Il2CppStructArray<Vector2> uvs, int start, int length) { }
         public void MarkDynamic() { }
         public void Clear()
         {
             points = normalList = Array.Empty<Vector3>();
-            uvList = Array.Empty<Vector2>();
-            colorList = Array.Empty<Color>();
             submeshes = new[] { Array.Empty<int>() };
         }
         public void RecalculateBounds()
@@ -109,42 +104,35 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<int, object> values = new();
-        private readonly HashSet<string> keywords = new();
-        private readonly Dictionary<string, string> tags = new();
 
         public Material(Shader shader) => this.shader = shader;
         public Material(Material source)
         {
             shader = source.shader;
             name = source.name;
-            renderQueue = source.renderQueue;
             foreach (var (id, value) in source.values) values[id] = value;
-            keywords.UnionWith(source.keywords);
-            foreach (var (tag, value) in source.tags) tags[tag] = value;
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; }
-        public Color color { get => GetColor(Shader.PropertyToID("_Color")); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public int renderQueue { set { } }
+        public Color color { set => SetColor("_Color", value); }
+        public Texture mainTexture { set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(int nameID) => values.ContainsKey(nameID);
         public Color GetColor(int nameID) => values.TryGetValue(nameID, out var value) && value is Color color ? color : default;
-        public Texture GetTexture(string name) => values.GetValueOrDefault(Shader.PropertyToID(name)) as Texture;
         public void SetColor(int nameID, Color value) => values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
         public void SetInt(string name, int value) => SetFloat(name, value);
         public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public void SetOverrideTag(string tag, string val) => tags[tag] = val;
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
+        public void SetOverrideTag(string tag, string val) { }
     }
 
     public sealed class MaterialPropertyBlock
     {
-        private readonly Dictionary<int, Color> colors = new();
-        public void SetColor(int nameID, Color value) => colors[nameID] = value;
+        public void SetColor(int nameID, Color value) { }
     }
 
     public class Texture : Object
@@ -194,9 +182,8 @@ namespace UnityEngine
         private Material[] materials = Array.Empty<Material>();
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
-        private MaterialPropertyBlock block;
+        public ShadowCastingMode shadowCastingMode { set { } }
+        public bool receiveShadows { set { } }
         public Il2CppReferenceArray<Material> sharedMaterials
         {
             get => (Material[])materials.Clone();
@@ -213,7 +200,7 @@ namespace UnityEngine
         public Bounds bounds => LocalBounds.Transformed(BoundsSpace.localToWorldMatrix);
         private protected virtual Bounds LocalBounds => default;
         private protected virtual Transform BoundsSpace => transform;
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties;
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
     }
 
     public sealed class MeshFilter : Component
@@ -233,7 +220,7 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public SkinQuality quality { get; set; }
         public Bounds localBounds { get; set; }
-        public Il2CppReferenceArray<Transform> bones { get => boneList; set => boneList = value == null ? Array.Empty<Transform>() : (Transform[])value; }
+        public Il2CppReferenceArray<Transform> bones { set => boneList = value == null ? Array.Empty<Transform>() : (Transform[])value; }
         private protected override Bounds LocalBounds => localBounds;
         private protected override Transform BoundsSpace => rootBone ? rootBone : transform;
 
@@ -265,26 +252,17 @@ namespace UnityEngine
 
     public sealed class Gradient
     {
-        private GradientColorKey[] colors = Array.Empty<GradientColorKey>();
-        private GradientAlphaKey[] alphas = Array.Empty<GradientAlphaKey>();
-        public void SetKeys(Il2CppStructArray<GradientColorKey> colorKeys, Il2CppStructArray<GradientAlphaKey> alphaKeys)
-        {
-            colors = (GradientColorKey[])colorKeys;
-            alphas = (GradientAlphaKey[])alphaKeys;
-        }
+        public void SetKeys(Il2CppStructArray<GradientColorKey> colorKeys, Il2CppStructArray<GradientAlphaKey> alphaKeys) { }
     }
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+        public GradientColorKey(Color col, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha, time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -298,17 +276,13 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         [NonSerialized] private readonly List<(float Born, float Lifetime)> particles = new();
-        internal bool loop = true, playOnAwake = true, emissionEnabled = true, shapeEnabled = true, colorOverLifetimeEnabled;
         internal int maxParticles = 1000;
-        internal float gravity;
-        internal ParticleSystemSimulationSpace simulationSpace;
-        internal MinMaxGradient colorOverLifetimeColor;
 
         public bool isPlaying { get; private set; }
         public MainModule main => new(this);
-        public EmissionModule emission => new(this);
-        public ShapeModule shape => new(this);
-        public ColorOverLifetimeModule colorOverLifetime => new(this);
+        public EmissionModule emission => default;
+        public ShapeModule shape => default;
+        public ColorOverLifetimeModule colorOverLifetime => default;
         public int particleCount
         {
             get
@@ -339,56 +313,48 @@ namespace UnityEngine
         {
             private readonly ParticleSystem system;
             internal MainModule(ParticleSystem system) => this.system = system;
-            public bool loop { get => system.loop; set => system.loop = value; }
-            public bool playOnAwake { get => system.playOnAwake; set => system.playOnAwake = value; }
-            public int maxParticles { get => system.maxParticles; set => system.maxParticles = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => system.simulationSpace; set => system.simulationSpace = value; }
-            public MinMaxCurve gravityModifier { get => system.gravity; set => system.gravity = value.constant; }
+            public bool loop { set { } }
+            public bool playOnAwake { set { } }
+            public int maxParticles { set => system.maxParticles = value; }
+            public ParticleSystemSimulationSpace simulationSpace { set { } }
+            public MinMaxCurve gravityModifier { set { } }
         }
 
-        public readonly struct EmissionModule
+        public struct EmissionModule
         {
-            private readonly ParticleSystem system;
-            internal EmissionModule(ParticleSystem system) => this.system = system;
-            public bool enabled { get => system.emissionEnabled; set => system.emissionEnabled = value; }
+            public bool enabled { set { } }
         }
 
-        public readonly struct ShapeModule
+        public struct ShapeModule
         {
-            private readonly ParticleSystem system;
-            internal ShapeModule(ParticleSystem system) => this.system = system;
-            public bool enabled { get => system.shapeEnabled; set => system.shapeEnabled = value; }
+            public bool enabled { set { } }
         }
 
-        public readonly struct ColorOverLifetimeModule
+        public struct ColorOverLifetimeModule
         {
-            private readonly ParticleSystem system;
-            internal ColorOverLifetimeModule(ParticleSystem system) => this.system = system;
-            public bool enabled { get => system.colorOverLifetimeEnabled; set => system.colorOverLifetimeEnabled = value; }
-            public MinMaxGradient color { get => system.colorOverLifetimeColor; set => system.colorOverLifetimeColor = value; }
+            public bool enabled { set { } }
+            public MinMaxGradient color { set { } }
         }
 
         public struct MinMaxCurve
         {
-            public float constant;
-            public static implicit operator MinMaxCurve(float constant) => new() { constant = constant };
+            public static implicit operator MinMaxCurve(float constant) => new();
         }
 
         public struct MinMaxGradient
         {
             public ParticleSystemGradientMode m_Mode;
-            public Color m_ColorMax;
             public Gradient m_GradientMax;
-            public MinMaxGradient(Color color) { m_Mode = ParticleSystemGradientMode.Color; m_ColorMax = color; m_GradientMax = null; }
+            public MinMaxGradient(Color color) : this() { }
         }
 
         public struct Particle
         {
-            public Vector3 position { get; set; }
-            public Vector3 velocity { get; set; }
-            public float startSize { get; set; }
+            public Vector3 position { set { } }
+            public Vector3 velocity { set { } }
+            public float startSize { set { } }
             public float startLifetime { get; set; }
-            public Color32 startColor { get; set; }
+            public Color32 startColor { set { } }
         }
 
         public struct EmitParams
@@ -405,7 +371,7 @@ namespace UnityEngine.Rendering
     public enum CullMode { Off = 0 }
     public enum IndexFormat { UInt16, UInt32 }
     public enum RenderQueue { Transparent = 3000 }
-    public enum ShadowCastingMode { Off, On }
+    public enum ShadowCastingMode { Off }
 }
 
 namespace UnityEngine.UI
