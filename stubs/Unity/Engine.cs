@@ -240,7 +240,6 @@ namespace UnityEngine
     /// <summary>A round collider: its position is its transform's, its size a radius.</summary>
     public class Collider : Component
     {
-        public bool enabled = true;
         public float radius = .5f;
     }
 
@@ -258,7 +257,7 @@ namespace UnityEngine
 
         internal static IEnumerable<Collider> Colliders() =>
             Engine.GameObjects.Where(item => item.activeInHierarchy)
-                .SelectMany(item => item.components.OfType<Collider>()).Where(item => item.enabled && !item.destroyed);
+                .SelectMany(item => item.components.OfType<Collider>()).Where(item => !item.destroyed);
 
         private static float SqrDistanceToSegment(Vector3 point, Vector3 from, Vector3 to)
         {
