@@ -545,8 +545,8 @@ internal sealed class BladeFx
         if (!active) return;
         PrepareVisualLibrary();
         // A new trail starts when the clip changes, the frame goes backwards, or the old trail has
-        // gone unsampled for its 0.155 s memory. The old trail fades out on its own.
-        if (steel == null || steel.Clip != visual.Clip ||
+        // gone unsampled for its 0.155 s memory, or was destroyed. The old trail fades out on its own.
+        if (steel == null || !(bool)(UnityEngine.Object)steel.GameObject || steel.Clip != visual.Clip ||
             visual.Frame < steel.LastFrame || steel.Idle)
         {
             steel = new SweptSteel(visual.Clip, width);
@@ -586,8 +586,8 @@ internal sealed class BladeFx
     public void Guard(Vector3 position, Vector3 direction, float elapsed)
     {
         PrepareVisualLibrary();
-        // One shield is kept and moved on each call until ClearGuard releases it.
-        if (hologram == null)
+        // One shield is kept and moved on each call until ClearGuard releases it or it is destroyed.
+        if (hologram == null || !(bool)(UnityEngine.Object)hologram.GameObject)
         {
             hologram = new HolographicGuard();
             UltimateEffects.Add(hologram);

@@ -62,7 +62,7 @@ public sealed class BladeTick : MonoBehaviour
                     fighter.ResetGhostStep();
                     fighter.StopArrival();
                     fighter.ReleaseGhostMaterials();
-                    Fighters.Remove(fighter.Instance);
+                    if (Fighters.GetValueOrDefault(fighter.Instance) == fighter) Fighters.Remove(fighter.Instance);
                 }
                 if (visual.Root) Object.Destroy(visual.Root.gameObject);
                 Actors.RemoveAt(index);
@@ -91,7 +91,7 @@ public sealed class BladeTick : MonoBehaviour
                     fighter.ResetGhostStep();
                     fighter.StopArrival();
                     fighter.ReleaseGhostMaterials();
-                    Fighters.Remove(fighter.Instance);
+                    if (Fighters.GetValueOrDefault(fighter.Instance) == fighter) Fighters.Remove(fighter.Instance);
                 }
                 Actors.RemoveAt(index);
             }

@@ -23,6 +23,10 @@ public class CounterTests
         Assert.Equal("CounterMiss", figure.Clip);
         Engine.Run(1f);
         Assert.Equal(49, figure.Frame);
+        // A shield destroyed from outside, as by a scene unload, is built again on the next frame.
+        UnityEngine.Object.Destroy(Assert.Single(Named("Blade D9 holographic half shell")).gameObject);
+        Engine.Run(.05f);
+        Assert.Single(Named("Blade D9 holographic half shell"));
         // From behind, Bleeding, without a source or without damage: the native path.
         behind.Attack(blade, 10);
         blade.TakeDamage(front, 10, DamageType.Bleeding, false, false, false);

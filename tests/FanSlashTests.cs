@@ -46,6 +46,12 @@ public class FanSlashTests
         Assert.Equal(new[] { swings[^1] == "BasicRight" ? "BasicOutLeft" : "BasicOutRight", "Sheathe" }, clips.TakeLast(2));
         Assert.Equal(Math.Max(0, 75 - 25 * swings.Count), ahead.CurrentHealth);
         Assert.Equal((100f, 100f), (spared[0].CurrentHealth, spared[2].CurrentHealth));
+        // A trail destroyed from outside, as by a scene unload, starts again within the swing.
+        blade.playableCharacterMain.Skills.UseFirstSkill();
+        for (int frame = 0; frame < 60 && Named("Blade D9 swept steel").Length == 0; frame++) Engine.Step(1 / 60f);
+        UnityEngine.Object.Destroy(Named("Blade D9 swept steel")[0].gameObject);
+        Engine.Run(.05f);
+        Assert.NotEmpty(Named("Blade D9 swept steel"));
     }
 
     [Fact]

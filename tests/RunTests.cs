@@ -8,6 +8,7 @@ using Gatekeeper.General.InputSystem.Enums;
 using Gatekeeper.Infrastructure.Providers.InfoProviders;
 using Gatekeeper.Network.Team;
 using FishNet;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 using static BladeAlpha.Tests.Run;
@@ -172,6 +173,15 @@ public class RunTests
         Engine.Run(.05f);
         Assert.Null(BladeTick.Get(player));
         Assert.False(figure.Root);
+        // One body added twice: dropping the earlier figure keeps the newer fighter.
+        (_, player) = Start();
+        figure = Figure(player);
+        var rig = (BladeRig)typeof(Plugin).GetField("rig", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        BladeTick.Add(rig.Attach(player.transform, false, 0), player);
+        var newer = BladeTick.Get(player);
+        UnityEngine.Object.Destroy(figure.Root.gameObject);
+        Engine.Run(.05f);
+        Assert.Same(newer, BladeTick.Get(player));
     }
 
     [Fact]
