@@ -61,7 +61,7 @@ internal sealed class BladeFighter
         SuppressNativeArrival = true;
         arrivalMaySetPose = true;
         Plugin.log.LogInfo(
-            $"Blade D16 arrival started at {position} (visual only)");
+            $"Blade arrival started at {position} (visual only)");
     }
 
     internal void SignalArrivalHandoff()
@@ -69,7 +69,7 @@ internal sealed class BladeFighter
         if (arrival?.SignalHandoff() == true)
         {
             Plugin.log.LogInfo(
-                $"Blade D16 arrival camera handoff t={arrival.Age:F2}s");
+                $"Blade arrival camera handoff t={arrival.Age:F2}s");
         }
     }
 
@@ -88,7 +88,7 @@ internal sealed class BladeFighter
         {
             StopArrival();
             Plugin.log.LogError(
-                $"Blade D16 arrival renderer stopped: {exception}");
+                $"Blade arrival renderer stopped: {exception}");
         }
     }
 
@@ -104,7 +104,7 @@ internal sealed class BladeFighter
         if (arrival.Finished)
         {
             Plugin.log.LogInfo(
-                $"Blade D16 arrival ended t={arrival.Age:F2}s " +
+                $"Blade arrival ended t={arrival.Age:F2}s " +
                 $"cue={(arrival.UsedNativeHandoff ? "camera" : "fallback")}; " +
                 "effects and ghost meshes released");
             // The natural end releases the visuals but leaves SuppressNativeArrival set. Only
@@ -181,7 +181,7 @@ internal sealed class BladeFighter
         RefreshPhaseOpacity();
     }
 
-    // D5 lunge: Blade translates the actor through native ClientMove at a
+    // Lunge: Blade translates the actor through native ClientMove at a
     // constant speed once the cut cue has passed.
     private const float BasicLungeDistance = 0.92f;   // metres in full
     private const float BasicLungeDuration = 0.15f;   // after the cut cue
@@ -218,7 +218,7 @@ internal sealed class BladeFighter
         basicLungeRemaining = BasicLungeDistance;
         BasicLungeMovers[basicLungeMover] = this;
         Plugin.Trace(
-            $"Blade D5 lunge swing={basicSwing}, " +
+            $"Blade lunge swing={basicSwing}, " +
             $"target={BasicLungeDistance:F2}, aim=" +
             $"({heading.x:F3},{heading.z:F3})");
     }
@@ -250,7 +250,7 @@ internal sealed class BladeFighter
         }
         Vector3 travel = Flat(position - basicLungeOrigin);
         Plugin.Trace(
-            $"Blade D5 lunge complete swing={basicLungeSwing}, " +
+            $"Blade lunge complete swing={basicLungeSwing}, " +
             $"actual={travel.magnitude:F3}, " +
             $"forward={Vector3.Dot(travel, basicLungeHeading):F3}");
         StopBasicLunge();
@@ -433,7 +433,7 @@ internal sealed class BladeFighter
             Mathf.Min(next[2], Time.time + remaining);
         DevRecordRefund(before, item.CurrentCooldown);
         Plugin.Trace(
-            $"Blade D14 Samurai's Patience full={counterFullCooldown:F2} " +
+            $"Blade Samurai's Patience full={counterFullCooldown:F2} " +
             $"remaining={remaining:F2}");
     }
     private void AddNativeBleeding(NpcCharacter enemy, int count)
@@ -627,7 +627,7 @@ internal sealed class BladeFighter
             }
         }
         Plugin.Trace(
-            $"Blade D14 {effect} amount={damage:F2} radius={radius:F2} " +
+            $"Blade {effect} amount={damage:F2} radius={radius:F2} " +
             $"hits={enemies} cups={spectris.Count}");
     }
 
@@ -762,7 +762,7 @@ internal sealed class BladeFighter
         Play("Ghost");
         heading = GhostAim();
         Plugin.Trace(
-            $"Blade D7 start cast={ghostCast} t={Time.time:F3} p=" +
+            $"Blade Ghost Step start cast={ghostCast} t={Time.time:F3} p=" +
             $"{root.position}");
     }
 
@@ -784,7 +784,7 @@ internal sealed class BladeFighter
         if (Crossed(from, to, GhostHitFrame))
         {
             Plugin.Trace(
-                $"Blade D7 cut cast={ghostCast} t={Time.time:F3} frame={to:F2} " +
+                $"Blade Ghost Step cut cast={ghostCast} t={Time.time:F3} frame={to:F2} " +
                 $"aim=({heading.x:F3},{heading.z:F3}) material={!ghostPhased} " +
                 $"damageEnabled={player.Data.CanTakeDamage} " +
                 $"p={root.position}");
@@ -802,7 +802,7 @@ internal sealed class BladeFighter
         if (visual.Finished)
         {
             Plugin.Trace(
-                $"Blade D7 sheathed cast={ghostCast} t={Time.time:F3} " +
+                $"Blade Ghost Step sheathed cast={ghostCast} t={Time.time:F3} " +
                 $"frame={to:F2} phased={ghostPhased}");
             Finish();
         }
@@ -847,7 +847,7 @@ internal sealed class BladeFighter
         ghostAfterimages++;
         Vector3 actualInput = Flat(player.ClientAdjustedMovementDirection());
         Plugin.Trace(
-            $"Blade D7 retreat cast={ghostCast} t={ghostStartedAt:F3} p=" +
+            $"Blade Ghost Step retreat cast={ghostCast} t={ghostStartedAt:F3} p=" +
             $"{ghostOrigin} aim=({heading.x:F3},{heading.z:F3}) dash=" +
             $"({ghostDirection.x:F3},{ghostDirection.z:F3}) input=" +
             $"({actualInput.x:F3},{actualInput.z:F3}) target=" +
@@ -937,7 +937,7 @@ internal sealed class BladeFighter
             {
                 ghostRunReported = true;
                 Plugin.Trace(
-                    $"Blade D7 free movement cast={ghostCast} t={now:F3} p=" +
+                    $"Blade Ghost Step free movement cast={ghostCast} t={now:F3} p=" +
                     $"{root.position} input={input} damageEnabled=" +
                     $"{player.Data.CanTakeDamage}");
             }
@@ -968,7 +968,7 @@ internal sealed class BladeFighter
         ghostLastCollision = ghostDashEndedAt;
         Vector3 travel = Flat(ghostRunOrigin - ghostOrigin);
         Plugin.Trace(
-            $"Blade D7 released cast={ghostCast} t={ghostDashEndedAt:F3} p=" +
+            $"Blade Ghost Step released cast={ghostCast} t={ghostDashEndedAt:F3} p=" +
             $"{ghostRunOrigin} actual={travel.magnitude:F3} forward=" +
             $"{Vector3.Dot(ghostDirection, travel):F3} lateral=" +
             $"{Vector3.Cross(ghostDirection, travel).y:F3} dashTime=" +
@@ -1020,7 +1020,7 @@ internal sealed class BladeFighter
         RefreshPhaseOpacity();
         ghostTraceEnd = Time.time + 3f;
         Plugin.Trace(
-            $"Blade D7 phase ended cast={ghostCast} t={Time.time:F3} reason=" +
+            $"Blade Ghost Step phase ended cast={ghostCast} t={Time.time:F3} reason=" +
             $"{reason} total={Time.time - ghostStartedAt:F3} postDash=" +
             $"{(ghostDashEndedAt > 0f ? Time.time - ghostDashEndedAt : 0f):F3} " +
             $"damageEnabled={player && player.Data && player.Data.CanTakeDamage}");
@@ -1058,7 +1058,7 @@ internal sealed class BladeFighter
                 ? "retreat"
                 : "free-run";
         Plugin.Trace(
-            $"Blade D7 incoming cast={ghostCast} t={Time.time:F3} phase={phase} source=" +
+            $"Blade Ghost Step incoming cast={ghostCast} t={Time.time:F3} phase={phase} source=" +
             $"{(component ? component!.name : "unknown")} amount=" +
             $"{damage:F1} hp={healthBefore:F1}->" +
             $"{player.Data.HealthData.CurrentHealth:F1} damageEnabled=" +
@@ -1071,7 +1071,7 @@ internal sealed class BladeFighter
         ultimatePhased = true;
         AcquirePhaseDamage(PhaseDamageOwner.Ultimate);
         Plugin.Trace(
-            $"Blade D11.2 phase begin cast={ultCast} t={ultimatePhaseStart:F3} " +
+            $"Blade Triple Dash phase begin cast={ultCast} t={ultimatePhaseStart:F3} " +
             $"clip={visual.Clip} damageEnabled={player.Data.CanTakeDamage}");
     }
     private void EndUltimatePhase(string reason)
@@ -1086,14 +1086,14 @@ internal sealed class BladeFighter
         ultimateOpacity = 0f;
         RefreshPhaseOpacity();
         Plugin.Trace(
-            $"Blade D11.2 phase end cast={ultCast} reason={reason} t={Time.time:F3} " +
+            $"Blade Triple Dash phase end cast={ultCast} reason={reason} t={Time.time:F3} " +
             $"duration={Time.time - ultimatePhaseStart:F3} clip={visual.Clip} " +
             $"frame={visual.Frame:F2} damageEnabled=" +
             $"{player && player.Data && player.Data.CanTakeDamage}");
     }
     internal void LogUltimateDamage(float damage, float healthBefore) =>
         Plugin.Trace(
-            $"Blade D11.2 incoming cast={ultCast} t={Time.time:F3} phased={ultimatePhased} " +
+            $"Blade Triple Dash incoming cast={ultCast} t={Time.time:F3} phased={ultimatePhased} " +
             $"clip={visual.Clip} leg={ultLeg} amount={damage:F1} hp={healthBefore:F1}->" +
             $"{player.Data.HealthData.CurrentHealth:F1} damageEnabled=" +
             $"{player.Data.CanTakeDamage}");
@@ -1132,7 +1132,7 @@ internal sealed class BladeFighter
         if (!mover)
         {
             Plugin.Trace(
-                $"Blade D6 cast={ultCast} native movement unavailable");
+                $"Blade Triple Dash cast={ultCast} native movement unavailable");
             return;
         }
         ultMover = mover!.GetInstanceID();
@@ -1197,7 +1197,7 @@ internal sealed class BladeFighter
         BeginUltimateCollisionFilter(player.Controller.GetCharacterMovement());
         fx.CaptureGhostEcho();
         Plugin.Trace(
-            $"Blade D6 start cast={ultCast} leg={ultLeg} clip={visual.Clip} t={Time.time:F3} heading=" +
+            $"Blade Triple Dash start cast={ultCast} leg={ultLeg} clip={visual.Clip} t={Time.time:F3} heading=" +
             $"({heading.x:F3},{heading.z:F3}) origin={ultDashOrigin} target=" +
             $"{ultRemaining:F2} damageEnabled=" +
             $"{player.Data.CanTakeDamage}");
@@ -1248,7 +1248,7 @@ internal sealed class BladeFighter
         float forward = Vector3.Dot(heading, travel);
         float lateral = Vector3.Cross(heading, travel).y;
         Plugin.Trace(
-            $"Blade D6 end cast={ultCast} leg={ultLeg} t={Time.time:F3} end={end} actual=" +
+            $"Blade Triple Dash end cast={ultCast} leg={ultLeg} t={Time.time:F3} end={end} actual=" +
             $"{travel.magnitude:F2} forward={forward:F2} lateral={lateral:F2} reason={reason} " +
             $"filteredEnemyContacts={ultimateIgnoredContacts}");
     }
@@ -1502,7 +1502,7 @@ internal sealed class BladeFighter
             {
                 fx.UltimateSparks(ultLeg);
                 Plugin.Trace(
-                    $"Blade D6.1 cut cast={ultCast} phase={ultLeg} clip=" +
+                    $"Blade Triple Dash cut cast={ultCast} phase={ultLeg} clip=" +
                     $"{clip} frame={to:F2}");
             }
             if (to >= cutStart)
@@ -1550,7 +1550,7 @@ internal sealed class BladeFighter
             case "UltOut":
                 Play("Sheathe");
                 Plugin.Trace(
-                    $"Blade D11.2 sheathe cast={ultCast} t={Time.time:F3} " +
+                    $"Blade Triple Dash sheathe cast={ultCast} t={Time.time:F3} " +
                     $"damageEnabled={player.Data.CanTakeDamage}");
                 break;
             case "Sheathe":
@@ -1562,7 +1562,7 @@ internal sealed class BladeFighter
                     EmitFinalBreath();
                 }
                 Plugin.Trace(
-                    $"Blade D6 restored cast={ultCast} t={Time.time:F3} position=" +
+                    $"Blade Triple Dash restored cast={ultCast} t={Time.time:F3} position=" +
                     $"{root.position}");
                 Finish();
                 break;
@@ -1687,7 +1687,7 @@ internal sealed class BladeFighter
         float reaction = HasEvolution(2, 1)
             ? BladeBalance.CounterDamage(CurrentDamage, absorbed)
             : SkillDamage(2);
-        Plugin.Trace($"Blade D14 counter absorbed={absorbed:F2} input={incoming:F2} wave={reaction:F2}");
+        Plugin.Trace($"Blade counter absorbed={absorbed:F2} input={incoming:F2} wave={reaction:F2}");
         Hit(2, 5.1f, 360f, true, reaction);
         if (HasEvolution(2, 2))
         {
@@ -1924,7 +1924,7 @@ internal sealed class BladeFighter
             }
             else
             {
-                Plugin.Trace($"Blade D5 release after swing={basicSwing}");
+                Plugin.Trace($"Blade release after swing={basicSwing}");
                 Play(clip == "BasicRight" ? "BasicOutLeft" : "BasicOutRight");
             }
             break;
@@ -1933,7 +1933,7 @@ internal sealed class BladeFighter
             Play("Sheathe");
             break;
         default:
-            Plugin.Trace($"Blade D5 fully sheathed after swing={basicSwing}");
+            Plugin.Trace($"Blade fully sheathed after swing={basicSwing}");
             Finish();
             break;
         }
@@ -2005,7 +2005,7 @@ internal sealed class BladeFighter
                 Mathf.Abs(difference.y) > 1.6f)
             {
                 Plugin.Trace(
-                    $"Blade D5 miss swing={basicSwing}, target={id}, angle=" +
+                    $"Blade miss swing={basicSwing}, target={id}, angle=" +
                     $"{angle:F1}, range={range:F2}, height={difference.y:F2}");
                 continue;
             }
@@ -2014,7 +2014,7 @@ internal sealed class BladeFighter
             if (after >= before)
             {
                 Plugin.Trace(
-                    $"Blade D5 no damage swing={basicSwing}, target={id}, angle=" +
+                    $"Blade no damage swing={basicSwing}, target={id}, angle=" +
                     $"{angle:F1}, range={range:F2}, hp={before:F1}");
                 continue;
             }
@@ -2027,13 +2027,13 @@ internal sealed class BladeFighter
                 (HasEvolution(1, 1) ? BasicLungeDuration : 0.05f) &&
                 ApplyBasicBleed(id, npc);
             Plugin.Trace(
-                $"Blade D5 hit swing={basicSwing}, target={id}, angle=" +
+                $"Blade hit swing={basicSwing}, target={id}, angle=" +
                 $"{angle:F1}, range={range:F2}, hp={before:F1}->" +
                 $"{after:F1}, roll={roll:F4}, " +
                 $"bleedRequested={bleed}");
         }
         Plugin.Trace(
-            $"Blade D5 strike swing={basicSwing}, clip={visual.Clip}, held=" +
+            $"Blade strike swing={basicSwing}, clip={visual.Clip}, held=" +
             $"{attackHeld}, moving={moving}, origin={origin}, aim=" +
             $"({direction.x:F3},{direction.z:F3}), radius=" +
             $"{BasicRadius:F2}, sector={BasicHalfAngle * 2f:F0}, hits=" +
@@ -2081,7 +2081,7 @@ internal sealed class BladeFighter
         if (after > wound.BasicStacksBefore)
         {
             Plugin.Trace(
-                $"Blade D5 native bleed confirmed target={id}, stacks=" +
+                $"Blade native bleed confirmed target={id}, stacks=" +
                 $"{wound.BasicStacksBefore}->{after}, duration=" +
                 $"{6f:F1}");
             wound.BasicUntil = Time.time + 6f;
@@ -2090,7 +2090,7 @@ internal sealed class BladeFighter
         else if (Time.time >= wound.BasicConfirmBy)
         {
             Plugin.Trace(
-                $"Blade D5 native bleed unconfirmed target={id}, stacks=" +
+                $"Blade native bleed unconfirmed target={id}, stacks=" +
                 $"{after}");
             wound.BasicConfirmBy = 0f;
         }
@@ -2147,7 +2147,7 @@ internal sealed class BladeFighter
                 heal = Mathf.Max(0f, health.CurrentHealth - bladeBefore);
             }
             Plugin.Trace(
-                $"Blade D13 Open Wound S{slot}/{visual.Clip}: target={id}, " +
+                $"Blade Open Wound S{slot}/{visual.Clip}: target={id}, " +
                 $"enemyHp={before:F2}->{after:F2}, bladeHp={bladeBefore:F2}->" +
                 $"{health.CurrentHealth:F2}, requestedHeal={requested:F2}");
         }
@@ -2468,7 +2468,7 @@ internal sealed class BladeFighter
                     : 0;
                 Vector3 delta = diff;
                 Plugin.Trace(
-                    $"Blade D6 hit cast={ultCast} leg={ultLeg} target={id} " +
+                    $"Blade Triple Dash hit cast={ultCast} leg={ultLeg} target={id} " +
                     $"hp={before:F1}->{after:F1} hpLost={before - after:F1} " +
                     $"range={delta.magnitude:F2} angle=" +
                     $"{Vector3.Angle(heading, frontal):F1} " +
@@ -2478,7 +2478,7 @@ internal sealed class BladeFighter
             {
                 Vector3 delta = diff;
                 Plugin.Trace(
-                    $"Blade D7 hit cast={ghostCast} target={id} t={Time.time:F3} " +
+                    $"Blade Ghost Step hit cast={ghostCast} target={id} t={Time.time:F3} " +
                     $"hp={before:F1}->{after:F1} range={delta.magnitude:F2} angle=" +
                     $"{Vector3.Angle(heading, frontal):F1}");
             }
@@ -2550,7 +2550,7 @@ internal sealed class BladeFighter
             false,
             false,
             false);
-        Plugin.Trace($"Blade D12 Spectris hit {label}/{visual.Clip}: object={id}, layer={layer}");
+        Plugin.Trace($"Blade Spectris hit {label}/{visual.Clip}: object={id}, layer={layer}");
     }
     private void AddWound(int id, NpcCharacter enemy, int count)
     {

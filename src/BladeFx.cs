@@ -564,7 +564,7 @@ internal sealed class BladeFx
             visual.Clip == "BasicRight", 0);
         UltimateEffects.Add(crest);
         Plugin.Trace(
-            $"Blade D9 fan {visual.Clip} t={Time.time:F3} radius={radius:F2} " +
+            $"Blade fan {visual.Clip} t={Time.time:F3} radius={radius:F2} " +
             $"sector={2f * halfAngle:F0}");
     }
 
@@ -613,7 +613,7 @@ internal sealed class BladeFx
         UltimateEffects.Add(new GuardFragments(position, direction));
         EmitSparks(pressure, incoming, 16, 6.1f, 8.5f);
         Plugin.Trace(
-            $"Blade D9 counter wave t={Time.time:F3} radius={radius:F2} " +
+            $"Blade counter wave t={Time.time:F3} radius={radius:F2} " +
             $"nativeRing={(bool)(UnityEngine.Object)nativeWave}");
     }
 
@@ -640,7 +640,7 @@ internal sealed class BladeFx
                 int index = Mathf.Clamp(Mathf.CeilToInt(activeFrames * .95f) - 1,
                     0, activeFrames - 1);
                 Plugin.Trace(
-                    $"Blade D9 cleanup t={Time.time:F3} effects=0 particles=0 " +
+                    $"Blade cleanup t={Time.time:F3} effects=0 particles=0 " +
                     $"samples={activeFrames} frameP95ms={activeFrameTimes[index]:F2} " +
                     $"vfxCPUmeanMs={cpuTotal / activeFrames:F3} " +
                     $"vfxCPUpeakMs={cpuPeak:F3} peakSurfaces={peakSurfaces} " +
@@ -967,7 +967,7 @@ internal sealed class BladeFx
         sparkMaterial = Additive("Blade energy sparks", sharp);
         cinderMaterial = MaskedSurface("Blade dark cinders", sharp);
         Plugin.Trace(
-            $"Blade D9 VFX library nativeWave=" +
+            $"Blade VFX library nativeWave=" +
             $"{(nativeWave ? nativeWave.name : "unavailable")} shader=" +
             $"{energyGlow.shader.name}");
     }
@@ -1032,8 +1032,8 @@ internal sealed class BladeFx
         ParticleSystem pooled = dark ? cinders : sparks;
         // Pools are reused. A pool destroyed with its scene is rebuilt on next use.
         if (pooled) return pooled;
-        var source = new GameObject(dark ? "Blade D9 pooled cinders"
-            : "Blade D9 pooled energy particles");
+        var source = new GameObject(dark ? "Blade pooled cinders"
+            : "Blade pooled energy particles");
         // Built inactive so all settings are in place before the system first wakes.
         source.SetActive(false);
         var system = source.AddComponent<ParticleSystem>();
@@ -1221,7 +1221,7 @@ internal sealed class BladeFx
         private static readonly Color[] Profile = { ClearWine, Ink, Fire,
                                                     HotEdge, Color.white, Fire, ClearWine };
         public CounterFront(Vector3 origin, float range)
-            : base("Blade D9 counter 360 pressure front", 73 * 7, Faces, energySurface)
+            : base("Blade counter 360 pressure front", 73 * 7, Faces, energySurface)
         {
             this.range = range;
             GameObject.transform.position = origin;
@@ -1266,7 +1266,7 @@ internal sealed class BladeFx
         private readonly MeshRenderer renderer;
         private readonly MaterialPropertyBlock shade = new();
         public NativeRing(Vector3 origin, float range)
-            : base("Blade D9 native shockwave ground glow", 4, Quad, nativeWave)
+            : base("Blade native shockwave ground glow", 4, Quad, nativeWave)
         {
             this.range = range;
             GameObject.transform.position = origin + Vector3.up * .18f;
@@ -1296,7 +1296,7 @@ internal sealed class BladeFx
         private readonly float size;
         private readonly float lifetime;
         public RadiantFlash(Vector3 point, float size, float duration)
-            : base("Blade D9 impact bloom", 4, Quad, sparkMaterial)
+            : base("Blade impact bloom", 4, Quad, sparkMaterial)
         {
             this.size = size;
             lifetime = duration;
@@ -1331,7 +1331,7 @@ internal sealed class BladeFx
         private readonly Vector3[] origins = new Vector3[Count];
         private readonly Vector3[] velocity = new Vector3[Count];
         public GuardFragments(Vector3 root, Vector3 aim)
-            : base("Blade D9 shattered hologram fragments", Count * 3,
+            : base("Blade shattered hologram fragments", Count * 3,
                 Enumerable.Range(0, Count * 3).ToArray())
         {
             GameObject.transform.SetPositionAndRotation(root,
@@ -1400,7 +1400,7 @@ internal sealed class BladeFx
 
         public RangeCrest(Vector3 point, Vector3 direction, float radius,
             float halfAngle, bool reverse, int style)
-            : base("Blade D9 range crest", Steps * Rows, Indices, energySurface)
+            : base("Blade range crest", Steps * Rows, Indices, energySurface)
         {
             this.reverse = reverse;
             this.style = style;
@@ -1490,7 +1490,7 @@ internal sealed class BladeFx
         public float LastFrame { get; private set; }
         public bool Idle => Time.time - last > Memory;
         public SweptSteel(string clip, float width)
-            : base("Blade D9 swept steel", Columns * Rows, Faces, energyGlow)
+            : base("Blade swept steel", Columns * Rows, Faces, energyGlow)
         {
             Clip = clip;
             this.width = width;
@@ -1750,11 +1750,11 @@ internal sealed class BladeFx
         private readonly MaterialPropertyBlock rimTint = new();
         private readonly float[] sideFade = new float[Columns];
         public HolographicGuard()
-            : base("Blade D9 holographic half shell", Columns * Rows, Faces,
+            : base("Blade holographic half shell", Columns * Rows, Faces,
                    shieldSurface)
         {
             GridUv(Columns, Rows);
-            var shell = new GameObject("Blade D9 shield luminous borders");
+            var shell = new GameObject("Blade shield luminous borders");
             shell.transform.SetParent(GameObject.transform, false);
             // Three border bands (bottom, top and middle), each a strip three vertices wide.
             const int borders = Columns * 3 * 3;
@@ -1863,7 +1863,7 @@ internal sealed class BladeFx
         private readonly MeshRenderer renderer;
         private readonly MaterialPropertyBlock tint = new();
         public DashSilk(Vector3 from, Vector3 to, bool ghost)
-            : base("Blade D9 red-black movement silk", Ribbons * Steps * Rows, Faces, energySurface)
+            : base("Blade red-black movement silk", Ribbons * Steps * Rows, Faces, energySurface)
         {
             this.ghost = ghost;
             start = from;
@@ -1926,7 +1926,7 @@ internal sealed class BladeFx
         private readonly float duration;
         private readonly bool phantom;
         public EvolutionPulse(Vector3 origin, float radius, bool phantom)
-            : base("Blade D14 expanding energy front", Columns * Rows, Faces, energySurface)
+            : base("Blade expanding energy front", Columns * Rows, Faces, energySurface)
         {
             this.radius = radius;
             this.phantom = phantom;

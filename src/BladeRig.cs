@@ -234,7 +234,7 @@ internal sealed class BladeRig
     {
       Tick(elapsed);
       // The one-shot LobbySelect intro hands over to the looping Lobby clip.
-      if(Clip=="LobbySelect"&&Finished){Play("Lobby",true);Plugin.log.LogInfo($"Blade D12 intro finished anchor={Root.parent.name}");}
+      if(Clip=="LobbySelect"&&Finished){Play("Lobby",true);Plugin.log.LogInfo($"Blade intro finished anchor={Root.parent.name}");}
     }
     public Matrix4x4 SampleSword(float frame){
       // Samples the katana anchor pose directly from clip data without moving any node.

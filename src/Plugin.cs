@@ -743,7 +743,7 @@ public sealed class Plugin : BasePlugin
                 visual = new LobbyVisual(lobby, anchor);
                 lobbySlots.Add(key, visual);
                 BladeTick.Add(lobby);
-                log.LogInfo($"Blade D12 intro started slot={__0} anchor={anchor.name} meshes={lobby.Renderers.Length}");
+                log.LogInfo($"Blade intro started slot={__0} anchor={anchor.name} meshes={lobby.Renderers.Length}");
             }
             // Hiding repeats on every spawn, because renderers added to the slot since the last
             // pass would otherwise show through.

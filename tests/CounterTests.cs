@@ -24,9 +24,9 @@ public class CounterTests
         Engine.Run(1f);
         Assert.Equal(49, figure.Frame);
         // A shield destroyed from outside, as by a scene unload, is built again on the next frame.
-        UnityEngine.Object.Destroy(Assert.Single(Named("Blade D9 holographic half shell")).gameObject);
+        UnityEngine.Object.Destroy(Assert.Single(Named("Blade holographic half shell")).gameObject);
         Engine.Run(.05f);
-        Assert.Single(Named("Blade D9 holographic half shell"));
+        Assert.Single(Named("Blade holographic half shell"));
         // From behind, Bleeding, without a source or without damage: the native path.
         behind.Attack(blade, 10);
         blade.TakeDamage(front, 10, DamageType.Bleeding, false, false, false);
@@ -87,7 +87,7 @@ public class CounterTests
         // 2: two native Bleeding stacks on the enemies hit, and the shatter.
         var front = Counter(2, 10, true).Front;
         Assert.Equal(2, front.GetComponent<EnemyStatusEffectsHolder>().GetStacksQuantity(StatusEffectType.Bleeding, false));
-        Assert.NotEmpty(Named("Blade D9 shattered hologram fragments"));
+        Assert.NotEmpty(Named("Blade shattered hologram fragments"));
 
         // 3: Samurai's Patience, an unanswered guard refunds 60 % of the full cooldown.
         var (_, blade) = Start();
@@ -95,7 +95,7 @@ public class CounterTests
         var item = blade.Data.SkillsData.Skills[SkillType.Skill2SpecialAttack];
         item.CurrentSkillLevel = 3;
         blade.playableCharacterMain.Skills.UseSecondSkill();
-        Traced(() => Assert.Contains(Logged(() => Engine.Run(2.7f)), line => line.Contains("Blade D14 Samurai's Patience full=7.00 remaining=0.2")));
+        Traced(() => Assert.Contains(Logged(() => Engine.Run(2.7f)), line => line.Contains("Blade Samurai's Patience full=7.00 remaining=0.2")));
         Assert.InRange(item.CurrentCooldown, .05f, .15f);
         Engine.Run(.3f);
         blade.playableCharacterMain.Skills.UseSecondSkill();

@@ -48,10 +48,10 @@ public class FanSlashTests
         Assert.Equal((100f, 100f), (spared[0].CurrentHealth, spared[2].CurrentHealth));
         // A trail destroyed from outside, as by a scene unload, starts again within the swing.
         blade.playableCharacterMain.Skills.UseFirstSkill();
-        for (int frame = 0; frame < 60 && Named("Blade D9 swept steel").Length == 0; frame++) Engine.Step(1 / 60f);
-        UnityEngine.Object.Destroy(Named("Blade D9 swept steel")[0].gameObject);
+        for (int frame = 0; frame < 60 && Named("Blade swept steel").Length == 0; frame++) Engine.Step(1 / 60f);
+        UnityEngine.Object.Destroy(Named("Blade swept steel")[0].gameObject);
         Engine.Run(.05f);
-        Assert.NotEmpty(Named("Blade D9 swept steel"));
+        Assert.NotEmpty(Named("Blade swept steel"));
     }
 
     [Fact]
@@ -69,7 +69,7 @@ public class FanSlashTests
         Assert.Equal(0, holder.GetStacksQuantity(StatusEffectType.Bleeding, false));
         skill.CurrentSkillLevel = 1;
         Seed(roll => roll >= .05f && roll < .15f);
-        Traced(() => Assert.Contains(Logged(Press), line => line.Contains("Blade D5 native bleed confirmed")));
+        Traced(() => Assert.Contains(Logged(Press), line => line.Contains("Blade native bleed confirmed")));
         Assert.Equal(1, holder.GetStacksQuantity(StatusEffectType.Bleeding, false));
 
         // 2: Blade Dance, 5 % faster per swing up to 40 %, fading 20 % a second once released.

@@ -80,7 +80,7 @@ public class GhostStepTests
                 Engine.Run(1f);
             }));
             enemyHealth = enemy.CurrentHealth;
-            return log.Where(line => line.Contains("Blade D14 Phantom Trail amount=10.00")).ToArray();
+            return log.Where(line => line.Contains("Blade Phantom Trail amount=10.00")).ToArray();
         }
         Assert.Equal(3, Echoes(false, out float health).Length);
         Assert.Equal(90, health);
@@ -118,12 +118,12 @@ public class GhostStepTests
         {
             blade.playableCharacterMain.Skills.UseThirdSkill();
             Engine.Run(1.5f);
-            Assert.Contains(Logged(() => enemy.Attack(blade, 10)), line => line.Contains("Blade D7 incoming cast=1") &&
+            Assert.Contains(Logged(() => enemy.Attack(blade, 10)), line => line.Contains("Blade Ghost Step incoming cast=1") &&
                 line.Contains("phase=free-run source=Enemy amount=10.0 hp=210.0->210.0"));
             Engine.Run(3f);
             Assert.Contains(Logged(() => enemy.Attack(blade, 10)), line => line.Contains("phase=material") && line.Contains("hp=210.0->200.0"));
             Engine.Run(2f);
-            Assert.DoesNotContain(Logged(() => enemy.Attack(blade, 10)), line => line.Contains("Blade D7 incoming"));
+            Assert.DoesNotContain(Logged(() => enemy.Attack(blade, 10)), line => line.Contains("Blade Ghost Step incoming"));
         });
     }
 }

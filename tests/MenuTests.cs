@@ -215,8 +215,8 @@ public class MenuTests
         Assert.False(native.enabled || !native.forceRenderingOff);
         var spine = Figure().GetComponentsInChildren<Transform>(true).First(node => node.name == "Spine");
         Engine.Run(1.2f);
-        Assert.Contains(Host.Lines.Since(mark), line => line.Contains("Blade D12 intro started slot=0"));
-        Assert.Contains(Host.Lines.Since(mark), line => line.Contains("Blade D12 intro finished anchor=Slot 0"));
+        Assert.Contains(Host.Lines.Since(mark), line => line.Contains("Blade intro started slot=0"));
+        Assert.Contains(Host.Lines.Since(mark), line => line.Contains("Blade intro finished anchor=Slot 0"));
         var pose = spine.localRotation;
         Engine.Run(.3f);
         Assert.NotEqual(pose, spine.localRotation);

@@ -54,13 +54,13 @@ public class RunTests
             world.Appear(hybrid, cameraHandoff: false);
             blade.playableCharacterMain.ClientHandleOnStartAppear();
         });
-        Assert.Single(log, line => line.Contains("Blade D16 arrival started"));
-        Assert.Contains(log, line => line.Contains("Blade D16 arrival camera handoff"));
+        Assert.Single(log, line => line.Contains("Blade arrival started"));
+        Assert.Contains(log, line => line.Contains("Blade arrival camera handoff"));
         Assert.False(blade.GetComponent<PlayableCharacterParticles>().appearParticles.isPlaying);
         Assert.True(hybrid.GetComponent<PlayableCharacterParticles>().appearParticles.isPlaying);
         Assert.Single(Named("Blade Arrival"));
         log = Logged(() => Engine.Run(3f));
-        Assert.Contains(log, line => line.Contains("Blade D16 arrival ended t=2.7") && line.Contains("cue=camera"));
+        Assert.Contains(log, line => line.Contains("Blade arrival ended t=2.7") && line.Contains("cue=camera"));
         Assert.Empty(Named("Blade Arrival"));
 
         // The particles' call first, and no camera call: the fallback ends it.
@@ -71,8 +71,8 @@ public class RunTests
             blade.playableCharacterMain.ClientHandleOnStartAppear();
             Engine.Run(3.5f);
         });
-        Assert.Single(log, line => line.Contains("Blade D16 arrival started"));
-        Assert.Contains(log, line => line.Contains("Blade D16 arrival ended t=3.3") && line.Contains("cue=fallback"));
+        Assert.Single(log, line => line.Contains("Blade arrival started"));
+        Assert.Contains(log, line => line.Contains("Blade arrival ended t=3.3") && line.Contains("cue=fallback"));
         Assert.False(blade.GetComponent<PlayableCharacterParticles>().appearParticles.isPlaying);
 
         // Death stops it.
@@ -160,7 +160,7 @@ public class RunTests
                 blade.playableCharacterMain.Skills.UseFourthSkill();
                 Engine.Run(.3f);
                 var log = Logged(() => { call(blade); Engine.Step(1 / 60f); });
-                Assert.Contains(log, line => line.Contains("Blade D11.2 phase end") && line.Contains($"reason={reason}"));
+                Assert.Contains(log, line => line.Contains("Blade Triple Dash phase end") && line.Contains($"reason={reason}"));
                 Assert.True(blade.Data.CanTakeDamage);
                 Assert.Empty(Named("Blade Arrival"));
             }
