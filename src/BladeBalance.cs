@@ -46,7 +46,7 @@ internal static class BladeBalance
 
     /// <summary>Each earlier hit is +25 %; Verdict marks add at most +150 %.</summary>
     internal static float UltimateDamage(float damage, int priorHits, int finalHitMarks)
-        => damage * Triple * (1f + priorHits * .25f + Math.Min(finalHitMarks * VerdictStep, VerdictCap));
+        => damage * Triple * (1f + priorHits * RelentlessStep + Math.Min(finalHitMarks * VerdictStep, VerdictCap));
 
     /// <summary>
     /// Refunds 60 % of the full cooldown and never goes below zero. For example, 5 s left of an 8 s

@@ -399,16 +399,16 @@ internal sealed class BladeFighter
     {
         // The swing counter advances only with the tier-3 evolution; every third such swing fires
         // and resets it.
-        if (HasEvolution(1, 3) && ++windSwings >= 3)
+        if (HasEvolution(1, 3) && ++windSwings >= BladeBalance.WindInterval)
         {
             windSwings = 0;
             EvolutionAttack(
                 "Severing Wind",
                 origin,
                 direction,
-                8.0f,
-                72f,
-                0.75f);
+                BladeBalance.WindRadius,
+                BladeBalance.WindHalfAngle * 2f,
+                BladeBalance.WindDamage);
             fx.SeveringWind(origin, direction);
         }
     }
@@ -447,7 +447,7 @@ internal sealed class BladeFighter
         // Separate Bleeding objects let the engine own each stack's expiry.
         for (int i = 0; i < count; i++)
         {
-            EnemyBleedingEffect effect = new(player, 6f);
+            EnemyBleedingEffect effect = new(player, BladeBalance.BleedDuration);
             holder.ClientAddEffect(effect.Cast<IStatusEffect>(), true, false);
         }
     }
@@ -470,12 +470,12 @@ internal sealed class BladeFighter
     /// </summary>
     private void QueuePhantomEcho()
     {
-        if (phantomCreated >= 3 || !HasEvolution(3, 1))
+        if (phantomCreated >= BladeBalance.PhantomLimit || !HasEvolution(3, 1))
         {
             return;
         }
         phantomCreated++;
-        phantomEchoes.Enqueue((root.position, Time.time + 0.5f));
+        phantomEchoes.Enqueue((root.position, Time.time + BladeBalance.PhantomDelay));
     }
     private void UpdatePhantomEchoes()
     {
@@ -499,9 +499,9 @@ internal sealed class BladeFighter
                 "Phantom Trail",
                 echo.Position,
                 Vector3.forward,
-                2.5f,
+                BladeBalance.PhantomRadius,
                 360f,
-                0.5f);
+                BladeBalance.PhantomDamage);
             fx.PhantomBurst(echo.Position);
         }
     }
@@ -551,10 +551,10 @@ internal sealed class BladeFighter
             "Final Breath",
             root.position,
             heading,
-            6.0f,
+            BladeBalance.LastRadius,
             360f,
-            1.5f,
-            9f);
+            BladeBalance.LastDamage,
+            BladeBalance.LastPush);
         fx.FinalBreath(root.position, heading);
     }
     private void EvolutionAttack(
@@ -622,7 +622,7 @@ internal sealed class BladeFighter
                 enemies++;
                 if (push > 0f && target! && target!.IsActiveAndAlive)
                 {
-                    target!.ServerPush(diff.sqrMagnitude > 0.0001f ? diff.normalized : direction, push, 0.27f, true);
+                    target!.ServerPush(diff.sqrMagnitude > 0.0001f ? diff.normalized : direction, push, BladeBalance.LastPushTime, true);
                 }
             }
         }
@@ -963,7 +963,7 @@ internal sealed class BladeFighter
         // The phase lasts GhostDuration after the dash, or 0.5 s longer with the Ghost Step tier-2
         // evolution.
         ghostUntil = ghostDashEndedAt + Plugin.GhostDuration +
-            (HasEvolution(3, 2) ? 0.5f : 0f);
+            (HasEvolution(3, 2) ? BladeBalance.GhostExtension : 0f);
         ghostRunOrigin = root.position;
         ghostLastCollision = ghostDashEndedAt;
         Vector3 travel = Flat(ghostRunOrigin - ghostOrigin);
@@ -2024,7 +2024,7 @@ internal sealed class BladeFighter
             // applies only to targets still alive.
             float roll = UnityEngine.Random.value;
             bool bleed = alive && roll <
-                (HasEvolution(1, 1) ? BasicLungeDuration : 0.05f) &&
+                (HasEvolution(1, 1) ? BladeBalance.SerratedChance : BladeBalance.BasicBleedChance) &&
                 ApplyBasicBleed(id, npc);
             Plugin.Trace(
                 $"Blade hit swing={basicSwing}, target={id}, angle=" +
@@ -2052,7 +2052,7 @@ internal sealed class BladeFighter
         // The native stack count before adding is saved so ConfirmBasicBleed can tell, for up to
         // 0.55 s, whether the engine accepted the new stack.
         int before = holder.GetStacksQuantity(StatusEffectType.Bleeding, false);
-        EnemyBleedingEffect native = new(player, 6f);
+        EnemyBleedingEffect native = new(player, BladeBalance.BleedDuration);
         holder.ClientAddEffect(native.Cast<IStatusEffect>(), true, false);
         if (!wounds.TryGetValue(id, out Bleed? sharedWound))
         {
@@ -2083,8 +2083,8 @@ internal sealed class BladeFighter
             Plugin.Trace(
                 $"Blade native bleed confirmed target={id}, stacks=" +
                 $"{wound.BasicStacksBefore}->{after}, duration=" +
-                $"{6f:F1}");
-            wound.BasicUntil = Time.time + 6f;
+                $"{BladeBalance.BleedDuration:F1}");
+            wound.BasicUntil = Time.time + BladeBalance.BleedDuration;
             wound.BasicConfirmBy = 0f;
         }
         else if (Time.time >= wound.BasicConfirmBy)
@@ -2107,7 +2107,7 @@ internal sealed class BladeFighter
             return (before, before, true);
         }
         // Open Wound requires the target to be bleeding already, and then succeeds on a 25% roll.
-        bool openWound = BleedStacks(enemy, id) > 0 && UnityEngine.Random.value < 0.25f;
+        bool openWound = BleedStacks(enemy, id) > 0 && UnityEngine.Random.value < BladeBalance.WoundChance;
         PlayableCharacterHitType hitType = slot == 1
             ? PlayableCharacterHitType.MainAttack
             : PlayableCharacterHitType.Melee;
@@ -2140,7 +2140,7 @@ internal sealed class BladeFighter
             float bladeBefore = health.CurrentHealth;
             // The heal is 4% of the fighter's current health, not its maximum: at 200 hp the
             // request is 8.
-            float requested = bladeBefore * 0.04f;
+            float requested = bladeBefore * BladeBalance.WoundHeal;
             health.ServerTakeHeal(requested, true, true, HealType.Default);
             if (DevJournal is not null)
             {
@@ -2230,7 +2230,7 @@ internal sealed class BladeFighter
             clip = SprintClips[(sector + 8) % 8];
         }
         visual.PlayLocomotion(clip, moving && visual.Clip != "Lobby");
-        float reference = 15f * (sprinting ? 1.5f : 1f);
+        float reference = BladeBalance.BaseMovementSpeed * (sprinting ? BladeBalance.NativeSprintMultiplier : 1f);
         // 0.88235295 is 15/17, so the animation rate is 1 at 17 m/s walking or 25.5 m/s sprinting.
         // Walking at 8.5 m/s gives 0.5, which is clamped to 0.65.
         float speed = moving
@@ -2442,18 +2442,18 @@ internal sealed class BladeFighter
                 // ultTargets is cleared when the ultimate is requested.
                 if (slot == 4 && ultTargets.Add(id))
                 {
-                    AddWound(id, npc!, 3);
-                    bleedStacks += 3;
+                    AddWound(id, npc!, BladeBalance.UltimateStacks);
+                    bleedStacks += BladeBalance.UltimateStacks;
                 }
                 if (after < before)
                 {
                     if (slot == 2 && HasEvolution(2, 2))
                     {
-                        AddNativeBleeding(npc!, 2);
+                        AddNativeBleeding(npc!, BladeBalance.ShatterStacks);
                     }
                     if (slot == 3 && HasEvolution(3, 3))
                     {
-                        AddNativeBleeding(npc!, 3);
+                        AddNativeBleeding(npc!, BladeBalance.DeepStacks);
                     }
                 }
                 if (knockback)
@@ -2567,7 +2567,7 @@ internal sealed class BladeFighter
         }
         for (int i = 0; i < count; i++)
         {
-            wound.Until.Add(Time.time + 6f);
+            wound.Until.Add(Time.time + BladeBalance.BleedDuration);
         }
     }
 

@@ -495,7 +495,7 @@ internal sealed class BladeFx
     internal void SeveringWind(Vector3 origin, Vector3 direction)
     {
         PrepareVisualLibrary();
-        UltimateEffects.Add(new RangeCrest(origin, direction, 8f, 36f, false, 3));
+        UltimateEffects.Add(new RangeCrest(origin, direction, BladeBalance.WindRadius, BladeBalance.WindHalfAngle, false, 3));
         EmitSparks(origin + direction * 2f + Vector3.up, direction, 8, 8f, 4f);
     }
 
@@ -511,7 +511,7 @@ internal sealed class BladeFx
     internal void PhantomBurst(Vector3 origin)
     {
         PrepareVisualLibrary();
-        UltimateEffects.Add(new EvolutionPulse(origin, 2.5f, true));
+        UltimateEffects.Add(new EvolutionPulse(origin, BladeBalance.PhantomRadius, true));
         EmitSparks(origin + Vector3.up * .45f, Vector3.forward, 7, 4f, 7f, true);
         EmitSparks(origin + Vector3.up * .45f, Vector3.back, 6, 5f, 5f);
     }
@@ -519,9 +519,9 @@ internal sealed class BladeFx
     internal void FinalBreath(Vector3 origin, Vector3 facing)
     {
         PrepareVisualLibrary();
-        UltimateEffects.Add(new EvolutionPulse(origin, 6f, false));
+        UltimateEffects.Add(new EvolutionPulse(origin, BladeBalance.LastRadius, false));
         UltimateEffects.Add(new RadiantFlash(origin + Vector3.up, 2f, .20f));
-        if (nativeWave) UltimateEffects.Add(new NativeRing(origin, 6f));
+        if (nativeWave) UltimateEffects.Add(new NativeRing(origin, BladeBalance.LastRadius));
         for (int i = 0; i < 4; i++)
             EmitSparks(origin + Vector3.up * .55f, Quaternion.Euler(0f, i * 90f, 0f) * facing, 5, 9f, 6f);
     }

@@ -233,7 +233,7 @@ public sealed class Plugin : BasePlugin
         var data = __instance.charData;
         if (data && data.CharManager &&
             (BladeTick.Get(data.CharManager)?.BeyondRealityActive ?? false))
-            __result *= 1.35f;
+            __result *= 1f + BladeBalance.GhostSpeed;
     }
 
     [HarmonyPrefix, HarmonyPatch(typeof(PlayableCharacterMain), nameof(PlayableCharacterMain.ServerSetCanTakeDamage))]
