@@ -2466,20 +2466,18 @@ internal sealed class BladeFighter
                 int woundCount = npc! && npc!.IsActiveAndAlive && wounds.TryGetValue(id, out Bleed? wound)
                     ? wound.Until.Count
                     : 0;
-                Vector3 delta = diff;
                 Plugin.Trace(
                     $"Blade Triple Dash hit cast={ultCast} leg={ultLeg} target={id} " +
                     $"hp={before:F1}->{after:F1} hpLost={before - after:F1} " +
-                    $"range={delta.magnitude:F2} angle=" +
+                    $"range={diff.magnitude:F2} angle=" +
                     $"{Vector3.Angle(heading, frontal):F1} " +
                     $"marks={woundCount}");
             }
             if (slot == 3)
             {
-                Vector3 delta = diff;
                 Plugin.Trace(
                     $"Blade Ghost Step hit cast={ghostCast} target={id} t={Time.time:F3} " +
-                    $"hp={before:F1}->{after:F1} range={delta.magnitude:F2} angle=" +
+                    $"hp={before:F1}->{after:F1} range={diff.magnitude:F2} angle=" +
                     $"{Vector3.Angle(heading, frontal):F1}");
             }
             hits++;

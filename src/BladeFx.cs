@@ -86,7 +86,7 @@ internal sealed class BladeFx
         /// False once the root has been destroyed or the active scene differs from the one current
         /// at construction.
         /// </summary>
-        internal bool InScene => (bool)(UnityEngine.Object)root && scene == SceneManager.GetActiveScene().handle;
+        internal bool InScene => root && scene == SceneManager.GetActiveScene().handle;
 
         internal Arrival(BladeRig.BladeVisual visual, Vector3 position, Quaternion facing)
         {
@@ -110,7 +110,7 @@ internal sealed class BladeFx
                 }
                 // BakeEchoMesh returns null when no listed part could be baked. The echo slots
                 // then stay null and Draw skips them.
-                if ((bool)(UnityEngine.Object)echoMesh)
+                if (echoMesh)
                 {
                     for (int side = 0; side < echoes.Length; side++)
                     {
@@ -181,7 +181,7 @@ internal sealed class BladeFx
             for (int side = 0; side < echoes.Length; side++)
             {
                 MeshRenderer echo = echoes[side];
-                if (!(bool)(UnityEngine.Object)echo) continue;
+                if (!echo) continue;
                 // Side 0 shows for age between 0.12 and 0.39, side 1 between 0.172 and 0.442.
                 float delayed = age - (.12f + side * .052f);
                 echo.enabled = delayed > 0f && delayed < .27f;
@@ -297,8 +297,8 @@ internal sealed class BladeFx
 
         public void Dispose()
         {
-            if ((bool)(UnityEngine.Object)root) UnityEngine.Object.Destroy(root);
-            if ((bool)(UnityEngine.Object)echoMesh) UnityEngine.Object.Destroy(echoMesh);
+            if (root) UnityEngine.Object.Destroy(root);
+            if (echoMesh) UnityEngine.Object.Destroy(echoMesh);
             ink?.Dispose();
             light?.Dispose();
         }
@@ -428,7 +428,7 @@ internal sealed class BladeFx
 
         public void Dispose()
         {
-            if ((bool)(UnityEngine.Object)mesh) UnityEngine.Object.Destroy(mesh);
+            if (mesh) UnityEngine.Object.Destroy(mesh);
         }
     }
 
@@ -546,7 +546,7 @@ internal sealed class BladeFx
         PrepareVisualLibrary();
         // A new trail starts when the clip changes, the frame goes backwards, or the old trail has
         // gone unsampled for its 0.155 s memory, or was destroyed. The old trail fades out on its own.
-        if (steel == null || !(bool)(UnityEngine.Object)steel.GameObject || steel.Clip != visual.Clip ||
+        if (steel == null || !steel.GameObject || steel.Clip != visual.Clip ||
             visual.Frame < steel.LastFrame || steel.Idle)
         {
             steel = new SweptSteel(visual.Clip, width);
@@ -587,7 +587,7 @@ internal sealed class BladeFx
     {
         PrepareVisualLibrary();
         // One shield is kept and moved on each call until ClearGuard releases it or it is destroyed.
-        if (hologram == null || !(bool)(UnityEngine.Object)hologram.GameObject)
+        if (hologram == null || !hologram.GameObject)
         {
             hologram = new HolographicGuard();
             UltimateEffects.Add(hologram);
@@ -614,7 +614,7 @@ internal sealed class BladeFx
         EmitSparks(pressure, incoming, 16, 6.1f, 8.5f);
         Plugin.Trace(
             $"Blade counter wave t={Time.time:F3} radius={radius:F2} " +
-            $"nativeRing={(bool)(UnityEngine.Object)nativeWave}");
+            $"nativeRing={(bool)nativeWave}");
     }
 
     public void UltimateWake(Vector3 from, Vector3 to)
@@ -684,7 +684,7 @@ internal sealed class BladeFx
         {
             if (ghostMaterialActive)
                 for (int part = 0; part < regular.Length; part++)
-                    if ((bool)(UnityEngine.Object)visual.Renderers[part])
+                    if (visual.Renderers[part])
                         visual.Renderers[part].sharedMaterials = regular[part];
             ghostMaterialActive = false;
             previousGhostOpacity = 0f;
@@ -693,7 +693,7 @@ internal sealed class BladeFx
         if (!ghostMaterialActive)
         {
             for (int part = 0; part < regular.Length; part++)
-                if ((bool)(UnityEngine.Object)visual.Renderers[part])
+                if (visual.Renderers[part])
                 {
                     var materials = new Material[regular[part].Length];
                     for (int i = 0; i < materials.Length; i++)
@@ -750,7 +750,7 @@ internal sealed class BladeFx
         // pointing at a destroyed material.
         SetGhostOpacity(0f);
         foreach (GhostCoating coating in ghostCoatings.Values)
-            if ((bool)(UnityEngine.Object)coating.Material)
+            if (coating.Material)
                 UnityEngine.Object.Destroy(coating.Material);
         ghostCoatings.Clear();
     }
@@ -770,7 +770,7 @@ internal sealed class BladeFx
         }
 
         Mesh mesh = BakeEchoMesh(visual);
-        if (!(bool)(UnityEngine.Object)mesh) return;
+        if (!mesh) return;
 
         var echo = new GameObject("Blade Ghost Step posed afterimage")
         {
@@ -804,7 +804,7 @@ internal sealed class BladeFx
                 if (!source ||
                     !EchoParts.Contains(source.gameObject.name)) continue;
                 SkinnedMeshRenderer skinned = source.TryCast<SkinnedMeshRenderer>();
-                if (!(bool)(UnityEngine.Object)skinned || !skinned.sharedMesh) continue;
+                if (!skinned || !skinned.sharedMesh) continue;
                 // One scratch mesh is reused for every part and destroyed in the finally, even if
                 // a bake throws.
                 skinned.BakeMesh(mesh);
@@ -847,9 +847,9 @@ internal sealed class BladeFx
             GhostEcho echo = GhostEchoes[i];
             // Each afterimage lasts 0.58 s.
             float age = Mathf.Clamp01((Time.time - echo.Start) / .58f);
-            if (age >= 1f || !(bool)(UnityEngine.Object)echo.Renderer)
+            if (age >= 1f || !echo.Renderer)
             {
-                if ((bool)(UnityEngine.Object)echo.Renderer)
+                if (echo.Renderer)
                     UnityEngine.Object.Destroy(echo.Renderer.gameObject);
                 // The mesh is destroyed even when the renderer is already gone.
                 UnityEngine.Object.Destroy(echo.Mesh);
@@ -933,7 +933,7 @@ internal sealed class BladeFx
             UltimateEffect effect = UltimateEffects[i];
             // Effects whose object was destroyed from outside, for instance by a scene unload, are
             // disposed without ticking.
-            bool alive = (bool)(UnityEngine.Object)effect.GameObject && effect.Tick();
+            bool alive = effect.GameObject && effect.Tick();
             if (!alive)
             {
                 effect.Dispose();
@@ -955,8 +955,8 @@ internal sealed class BladeFx
         // The game's shockwave material is looked up before the additive materials are made,
         // because Additive clones it when it is found.
         foreach (Material material in Resources.FindObjectsOfTypeAll<Material>())
-            if ((bool)(UnityEngine.Object)material && material.name == "ring_shockwave_ADD" &&
-                (bool)(UnityEngine.Object)material.shader &&
+            if (material && material.name == "ring_shockwave_ADD" &&
+                material.shader &&
                 material.shader.name == "Universal Render Pipeline/Particles/Unlit" &&
                 material.HasProperty(BaseTint))
             {
@@ -1150,9 +1150,9 @@ internal sealed class BladeFx
 
         public virtual void Dispose()
         {
-            if ((bool)(UnityEngine.Object)GameObject)
+            if (GameObject)
                 UnityEngine.Object.Destroy(GameObject);
-            if ((bool)(UnityEngine.Object)Mesh) UnityEngine.Object.Destroy(Mesh);
+            if (Mesh) UnityEngine.Object.Destroy(Mesh);
         }
 
         /// <summary>
@@ -1165,8 +1165,8 @@ internal sealed class BladeFx
                 for (int x = 0; x < columns; x++)
                     for (int y = 0; y < rows; y++)
                         uv[(s * columns + x) * rows + y] =
-                            new Vector2(x / (float)(columns - 1f),
-                                        y / (float)(rows - 1f));
+                            new Vector2(x / (columns - 1f),
+                                        y / (rows - 1f));
             Mesh.uv = uv;
         }
 
@@ -1309,7 +1309,7 @@ internal sealed class BladeFx
             if (age >= 1f) return false;
             // Copying the camera rotation turns the quad into a billboard. With no main camera it
             // keeps its last rotation.
-            if ((bool)(UnityEngine.Object)Camera.main)
+            if (Camera.main)
                 GameObject.transform.rotation = Camera.main.transform.rotation;
             // Grows fast at first: at age 0.25, sqrt gives 0.84 × size.
             float width = size * (.54f + .60f * Mathf.Sqrt(age));
@@ -1601,7 +1601,7 @@ internal sealed class BladeFx
         public void Advance(float frame)
         {
             reveal = Mathf.Clamp01((frame - openFrame) / (closeFrame - openFrame));
-            if ((bool)(UnityEngine.Object)anchor)
+            if (anchor)
             {
                 int sample = Mathf.FloorToInt(reveal * (Samples - 1f));
                 Vector3 currentPosition = anchor.position;
@@ -1628,7 +1628,7 @@ internal sealed class BladeFx
         {
             // Starts fading after 0.6 s, or once the anchor is gone, even if Advance never reached
             // the end.
-            if (!(bool)(UnityEngine.Object)anchor || Time.time - Start > .6f) Release();
+            if (!anchor || Time.time - Start > .6f) Release();
             // 0 until released, then runs to 1 over 0.56 s for the final stage or 0.29 s
             // otherwise.
             float fade = Released < 0f
@@ -1636,7 +1636,7 @@ internal sealed class BladeFx
             if (fade >= 1f) return false;
             float birth = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(fade * 2.6f));
             float lift = final ? 1.18f + .62f * birth : 1.19f + .25f * birth;
-            Vector3 scale = (bool)(UnityEngine.Object)anchor
+            Vector3 scale = anchor
                 ? anchor.lossyScale : Vector3.one;
             for (int i = 0; i < Samples; i++)
             {
@@ -1702,13 +1702,13 @@ internal sealed class BladeFx
         public override bool Tick()
         {
             // Releases itself after 6 s or when the anchor is gone, then fades over 0.38 s.
-            if (!(bool)(UnityEngine.Object)anchor || Time.time - Start > 6f)
+            if (!anchor || Time.time - Start > 6f)
                 Release();
             float fade = Released < 0f ? 1f :
                 Mathf.Clamp01(1f - (Time.time - Released) / .38f);
             if (fade <= 0f) return false;
             // Follows the anchor's position only; rotation stays fixed.
-            if ((bool)(UnityEngine.Object)anchor)
+            if (anchor)
                 GameObject.transform.position = anchor.position;
             float age = Time.time - Start;
             // Grows in over the first 0.125 s.
@@ -1716,7 +1716,7 @@ internal sealed class BladeFx
             for (int stream = 0; stream < 3; stream++)
                 for (int column = 0; column < Columns; column++)
                 {
-                    float u = column / (float)(Columns - 1f);
+                    float u = column / (Columns - 1f);
                     float angle = u * 4.38f + stream * 2.12f +
                                   age * (stream == 1 ? -4.8f : 3.3f);
                     float swell = Mathf.Sin(u * Mathf.PI);
@@ -1814,7 +1814,7 @@ internal sealed class BladeFx
         /// </summary>
         public override void Dispose()
         {
-            if ((bool)(UnityEngine.Object)rim) UnityEngine.Object.Destroy(rim);
+            if (rim) UnityEngine.Object.Destroy(rim);
             base.Dispose();
         }
         public override bool Tick()

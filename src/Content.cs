@@ -118,7 +118,7 @@ internal sealed class BladeContent
                     info._SkillEvoParams_k__BackingField.Add(evolution.Key, new Il2CppSystem.Collections.Generic.List<SkillParam>());
                 // Upgrades 1 to 3 fill array slots 0 to 2.
                 for (int upgrade = 1; upgrade <= 3; upgrade++)
-                    info._SkillEvoDescriptionKeys_k__BackingField[upgrade - 1] = $"{node}.upgrade{upgrade}" + ".description";
+                    info._SkillEvoDescriptionKeys_k__BackingField[upgrade - 1] = $"{node}.upgrade{upgrade}.description";
             }
             skills.Add(type, new CharacterSkillInfoPad { SkillInfo = info });
         }

@@ -44,7 +44,7 @@ public sealed class Plugin : BasePlugin
     /// Register throws if this type is already mapped to another id. The skin and statue lookups
     /// for it exist only during Select and FillInfo.
     /// </summary>
-    const Gatekeeper.Char_Scripts.General.CharacterType BladeType = (Gatekeeper.Char_Scripts.General.CharacterType)77;
+    const CharacterType BladeType = (CharacterType)77;
     /// <summary>
     /// AfterSetupMenu refuses to run if this FishNet collection already holds anything other than
     /// Blade's clone.
@@ -277,8 +277,8 @@ public sealed class Plugin : BasePlugin
         if (fighter.TracingUltimateDamage) fighter.LogUltimateDamage(__1, __state);
     }
     // Blade never inherits the Hybrid template's death-avoiding passive.
-    [HarmonyPrefix, HarmonyPatch(typeof(Gatekeeper.Char_Scripts.Hybrid.HybridMain), "CanAvoidDeathByPassive", MethodType.Getter)]
-    public static bool UseNativeHybridDeathPassive(Gatekeeper.Char_Scripts.Hybrid.HybridMain __instance, ref bool __result)
+    [HarmonyPrefix, HarmonyPatch(typeof(HybridMain), "CanAvoidDeathByPassive", MethodType.Getter)]
+    public static bool UseNativeHybridDeathPassive(HybridMain __instance, ref bool __result)
     {
         if (!IsBlade(__instance.Manager)) return true;
         __result = false;
