@@ -118,7 +118,7 @@ internal sealed class BladeFx
                         echo.transform.SetParent(root.transform, false);
                         echo.transform.localScale = visual.Root.lossyScale;
                         echo.layer = root.layer;
-                        echoes[side] = AddSurface(echo, echoMesh, fxShader);
+                        echoes[side] = AddSurface(echo, echoMesh, fxMaterial);
                         // Echoes start hidden. Draw shows each one only inside its own time
                         // window.
                         echoes[side].enabled = false;
@@ -432,7 +432,7 @@ internal sealed class BladeFx
         }
     }
 
-    private static Material fxShader;
+    private static Material fxMaterial;
     private static readonly int[] Quad = { 0, 1, 2, 2, 1, 3 };
     private static readonly Vector2[] SquareUv =
     {
@@ -476,7 +476,7 @@ internal sealed class BladeFx
         "Pleated hakama R", "Gaiter L", "Gaiter R"
     };
     private static readonly List<GhostEcho> GhostEchoes = new();
-    private static readonly List<UltimateEffect> UltimateEffects = new();
+    private static readonly List<MeshEffect> MeshEffects = new();
     private static readonly Vector3 BladeTip = new(-.073f, 1.46f, .101f);
     private static readonly Vector3 BladeHeel = new(-.015f, .40f, 0f);
     private static Material energySurface, energyGlow, shieldSurface;
@@ -495,7 +495,7 @@ internal sealed class BladeFx
     internal void SeveringWind(Vector3 origin, Vector3 direction)
     {
         PrepareVisualLibrary();
-        UltimateEffects.Add(new RangeCrest(origin, direction, BladeBalance.WindRadius, BladeBalance.WindHalfAngle, false, 3));
+        MeshEffects.Add(new RangeCrest(origin, direction, BladeBalance.WindRadius, BladeBalance.WindHalfAngle, false, 3));
         EmitSparks(origin + direction * 2f + Vector3.up, direction, 8, 8f, 4f);
     }
 
@@ -503,7 +503,7 @@ internal sealed class BladeFx
     {
         PrepareVisualLibrary();
         Vector3 pressure = origin + Vector3.up * .70f;
-        UltimateEffects.Add(new GuardFragments(origin + Vector3.up * .25f, -direction));
+        MeshEffects.Add(new GuardFragments(origin + Vector3.up * .25f, -direction));
         for (int i = 0; i < 4; i++)
             EmitSparks(pressure, Quaternion.Euler(0f, i * 90f, 0f) * direction, 4, 10f, 5f);
     }
@@ -511,7 +511,7 @@ internal sealed class BladeFx
     internal void PhantomBurst(Vector3 origin)
     {
         PrepareVisualLibrary();
-        UltimateEffects.Add(new EvolutionPulse(origin, BladeBalance.PhantomRadius, true));
+        MeshEffects.Add(new EvolutionPulse(origin, BladeBalance.PhantomRadius, true));
         EmitSparks(origin + Vector3.up * .45f, Vector3.forward, 7, 4f, 7f, true);
         EmitSparks(origin + Vector3.up * .45f, Vector3.back, 6, 5f, 5f);
     }
@@ -519,9 +519,9 @@ internal sealed class BladeFx
     internal void FinalBreath(Vector3 origin, Vector3 facing)
     {
         PrepareVisualLibrary();
-        UltimateEffects.Add(new EvolutionPulse(origin, BladeBalance.LastRadius, false));
-        UltimateEffects.Add(new RadiantFlash(origin + Vector3.up, 2f, .20f));
-        if (nativeWave) UltimateEffects.Add(new NativeRing(origin, BladeBalance.LastRadius));
+        MeshEffects.Add(new EvolutionPulse(origin, BladeBalance.LastRadius, false));
+        MeshEffects.Add(new RadiantFlash(origin + Vector3.up, 2f, .20f));
+        if (nativeWave) MeshEffects.Add(new NativeRing(origin, BladeBalance.LastRadius));
         for (int i = 0; i < 4; i++)
             EmitSparks(origin + Vector3.up * .55f, Quaternion.Euler(0f, i * 90f, 0f) * facing, 5, 9f, 6f);
     }
@@ -535,7 +535,7 @@ internal sealed class BladeFx
             regular[i] = (Material[])visual.Renderers[i].sharedMaterials;
         // The shared translucent material is made once. PrepareVisualLibrary clones it, so it must
         // exist before that call.
-        if (!fxShader) fxShader = new Material(Shader.Find("Sprites/Default")) { name = "Blade translucent vertex colors" };
+        if (!fxMaterial) fxMaterial = new Material(Shader.Find("Sprites/Default")) { name = "Blade translucent vertex colors" };
         PrepareVisualLibrary();
     }
 
@@ -550,7 +550,7 @@ internal sealed class BladeFx
             visual.Frame < steel.LastFrame || steel.Idle)
         {
             steel = new SweptSteel(visual.Clip, width);
-            UltimateEffects.Add(steel);
+            MeshEffects.Add(steel);
         }
         steel.Sample(visual);
     }
@@ -562,7 +562,7 @@ internal sealed class BladeFx
         // The BasicRight clip sweeps the crest from the other side.
         var crest = new RangeCrest(origin, direction, radius, halfAngle,
             visual.Clip == "BasicRight", 0);
-        UltimateEffects.Add(crest);
+        MeshEffects.Add(crest);
         Plugin.Trace(
             $"Blade fan {visual.Clip} t={Time.time:F3} radius={radius:F2} " +
             $"sector={2f * halfAngle:F0}");
@@ -571,7 +571,7 @@ internal sealed class BladeFx
     public void BasicImpact(Vector3 position, Vector3 direction)
     {
         PrepareVisualLibrary();
-        UltimateEffects.Add(new RadiantFlash(position + Vector3.up * .62f, .64f, .16f));
+        MeshEffects.Add(new RadiantFlash(position + Vector3.up * .62f, .64f, .16f));
         EmitSparks(position + Vector3.up * .62f, direction, 4, 3.1f, 3.8f);
     }
 
@@ -579,7 +579,7 @@ internal sealed class BladeFx
         float sector)
     {
         PrepareVisualLibrary();
-        UltimateEffects.Add(new RangeCrest(position, direction, radius,
+        MeshEffects.Add(new RangeCrest(position, direction, radius,
             sector * .5f, false, 1));
     }
 
@@ -590,7 +590,7 @@ internal sealed class BladeFx
         if (hologram == null || !hologram.GameObject)
         {
             hologram = new HolographicGuard();
-            UltimateEffects.Add(hologram);
+            MeshEffects.Add(hologram);
         }
         hologram.Place(position, direction);
     }
@@ -607,10 +607,10 @@ internal sealed class BladeFx
     {
         PrepareVisualLibrary();
         Vector3 pressure = position + incoming * 1.7f + Vector3.up * 1.14f;
-        UltimateEffects.Add(new RadiantFlash(pressure, 2.4f, .24f));
-        UltimateEffects.Add(new CounterFront(position, radius));
-        if (nativeWave) UltimateEffects.Add(new NativeRing(position, radius));
-        UltimateEffects.Add(new GuardFragments(position, direction));
+        MeshEffects.Add(new RadiantFlash(pressure, 2.4f, .24f));
+        MeshEffects.Add(new CounterFront(position, radius));
+        if (nativeWave) MeshEffects.Add(new NativeRing(position, radius));
+        MeshEffects.Add(new GuardFragments(position, direction));
         EmitSparks(pressure, incoming, 16, 6.1f, 8.5f);
         Plugin.Trace(
             $"Blade counter wave t={Time.time:F3} radius={radius:F2} " +
@@ -620,12 +620,12 @@ internal sealed class BladeFx
     public void UltimateWake(Vector3 from, Vector3 to)
     {
         PrepareVisualLibrary();
-        UltimateEffects.Add(new DashSilk(from, to, false));
+        MeshEffects.Add(new DashSilk(from, to, false));
     }
 
     internal static void Update(float dt)
     {
-        int effects = UltimateEffects.Count + GhostEchoes.Count;
+        int effects = MeshEffects.Count + GhostEchoes.Count;
         int particles = (sparks ? sparks.particleCount : 0) +
                         (cinders ? cinders.particleCount : 0);
         // The session stays open until the last spark dies. It then logs one summary and resets
@@ -652,7 +652,7 @@ internal sealed class BladeFx
         }
         // Timing covers only the mesh effects; particle simulation is not measured.
         long tick = Stopwatch.GetTimestamp();
-        UpdateUltimateEffects();
+        UpdateMeshEffects();
         UpdateGhostEchoes();
         if (activeFrames < activeFrameTimes.Length)
         {
@@ -765,7 +765,7 @@ internal sealed class BladeFx
         if (GhostEchoes.Count == 0)
         {
             Vector3 pressure = visual.Root.position + Vector3.up * .72f;
-            UltimateEffects.Add(new RadiantFlash(pressure, 1.52f, .23f));
+            MeshEffects.Add(new RadiantFlash(pressure, 1.52f, .23f));
             EmitSparks(pressure, -visual.Root.forward, 8, 4.6f, 5f);
         }
 
@@ -780,7 +780,7 @@ internal sealed class BladeFx
         echo.transform.localScale = visual.Root.lossyScale;
         echo.AddComponent<MeshFilter>().sharedMesh = mesh;
         var renderer = echo.AddComponent<MeshRenderer>();
-        renderer.sharedMaterial = fxShader;
+        renderer.sharedMaterial = fxMaterial;
         renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         renderer.receiveShadows = false;
         GhostEchoes.Add(new GhostEcho(renderer, mesh,
@@ -868,7 +868,7 @@ internal sealed class BladeFx
     public void GhostWake(Vector3 from, Vector3 to)
     {
         PrepareVisualLibrary();
-        UltimateEffects.Add(new DashSilk(from, to, true));
+        MeshEffects.Add(new DashSilk(from, to, true));
     }
 
     internal void BeginUltimateAura()
@@ -877,7 +877,7 @@ internal sealed class BladeFx
         // The previous aura is released so it fades rather than cuts out.
         if (ultimateAura != null) ultimateAura.Release();
         ultimateAura = new UltimateAura(visual.Root);
-        UltimateEffects.Add(ultimateAura);
+        MeshEffects.Add(ultimateAura);
     }
 
     internal void EndUltimateVisuals()
@@ -903,7 +903,7 @@ internal sealed class BladeFx
                 pose.MultiplyPoint3x4(BladeTip));
         }
         ultimateRibbon = ribbon;
-        UltimateEffects.Add(ribbon);
+        MeshEffects.Add(ribbon);
     }
 
     internal void AdvanceUltimateRibbon(float frame)
@@ -919,25 +919,25 @@ internal sealed class BladeFx
         EmitSparks(tip, direction, phase == 3 ? 21 : phase == 2 ? 13 : 9,
             phase == 3 ? 8.5f : 6.4f, 7.5f);
         EmitSparks(tip, direction, phase == 3 ? 8 : 4, 4.9f, 6.2f, true);
-        UltimateEffects.Add(new RadiantFlash(tip,
+        MeshEffects.Add(new RadiantFlash(tip,
             phase == 3 ? 1.75f : 1.02f, phase == 3 ? .24f : .15f));
         if (phase == 3)
-            UltimateEffects.Add(new RangeCrest(visual.Root.position, visual.Root.forward,
+            MeshEffects.Add(new RangeCrest(visual.Root.position, visual.Root.forward,
                 5.3f, 159f, true, 2));
     }
 
-    private static void UpdateUltimateEffects()
+    private static void UpdateMeshEffects()
     {
-        for (int i = UltimateEffects.Count - 1; i >= 0; i--)
+        for (int i = MeshEffects.Count - 1; i >= 0; i--)
         {
-            UltimateEffect effect = UltimateEffects[i];
+            MeshEffect effect = MeshEffects[i];
             // Effects whose object was destroyed from outside, for instance by a scene unload, are
             // disposed without ticking.
             bool alive = effect.GameObject && effect.Tick();
             if (!alive)
             {
                 effect.Dispose();
-                UltimateEffects.RemoveAt(i);
+                MeshEffects.RemoveAt(i);
             }
         }
     }
@@ -996,7 +996,7 @@ internal sealed class BladeFx
 
     private static Material MaskedSurface(string name, Texture texture)
     {
-        return new Material(fxShader) { name = name, mainTexture = texture };
+        return new Material(fxMaterial) { name = name, mainTexture = texture };
     }
 
     private static Material Additive(string name, Texture texture)
@@ -1116,11 +1116,11 @@ internal sealed class BladeFx
         MaterialPropertyBlock Block, float Start);
 
     /// <summary>
-    /// Base for mesh effects kept in UltimateEffects. Tick returns false once finished, and the
+    /// Base for mesh effects kept in MeshEffects. Tick returns false once finished, and the
     /// list then disposes the effect. Strip and GridUv share the vertex index (strip × columns +
     /// column) × rows + row.
     /// </summary>
-    private abstract class UltimateEffect
+    private abstract class MeshEffect
     {
         public readonly GameObject GameObject;
         public readonly Mesh Mesh;
@@ -1129,7 +1129,7 @@ internal sealed class BladeFx
         protected readonly float Start = Time.time;
         protected float Released = -1f;
 
-        protected UltimateEffect(string name, int vertices, int[] triangles,
+        protected MeshEffect(string name, int vertices, int[] triangles,
             Material material = null)
         {
             Points = new Vector3[vertices];
@@ -1145,7 +1145,7 @@ internal sealed class BladeFx
             };
             Mesh.MarkDynamic();
             GameObject = new GameObject(name);
-            AddSurface(GameObject, Mesh, material ? material : fxShader);
+            AddSurface(GameObject, Mesh, material ? material : fxMaterial);
         }
 
         public virtual void Dispose()
@@ -1212,7 +1212,7 @@ internal sealed class BladeFx
         }
     }
 
-    private sealed class CounterFront : UltimateEffect
+    private sealed class CounterFront : MeshEffect
     {
         private const int Columns = 73;
         private const int Rows = 7;
@@ -1260,7 +1260,7 @@ internal sealed class BladeFx
         }
     }
 
-    private sealed class NativeRing : UltimateEffect
+    private sealed class NativeRing : MeshEffect
     {
         private readonly float range;
         private readonly MeshRenderer renderer;
@@ -1291,7 +1291,7 @@ internal sealed class BladeFx
         }
     }
 
-    private sealed class RadiantFlash : UltimateEffect
+    private sealed class RadiantFlash : MeshEffect
     {
         private readonly float size;
         private readonly float lifetime;
@@ -1325,7 +1325,7 @@ internal sealed class BladeFx
         }
     }
 
-    private sealed class GuardFragments : UltimateEffect
+    private sealed class GuardFragments : MeshEffect
     {
         private const int Count = 15;
         private readonly Vector3[] origins = new Vector3[Count];
@@ -1373,7 +1373,7 @@ internal sealed class BladeFx
         }
     }
 
-    private sealed class RangeCrest : UltimateEffect
+    private sealed class RangeCrest : MeshEffect
     {
         /// <summary>
         /// Geometry is built once in the constructor; Tick only rewrites colors.
@@ -1467,7 +1467,7 @@ internal sealed class BladeFx
     /// Ring buffer of the last 16 blade positions in world space. The object stays at the world
     /// origin so they draw in place. The trail ends once it goes unsampled for 0.155 s.
     /// </summary>
-    private sealed class SweptSteel : UltimateEffect
+    private sealed class SweptSteel : MeshEffect
     {
         private const int Columns = 16;
         private const int Rows = 6;
@@ -1551,7 +1551,7 @@ internal sealed class BladeFx
         }
     }
 
-    private sealed class UltimateRibbon : UltimateEffect
+    private sealed class UltimateRibbon : MeshEffect
     {
         public const int Samples = 33;
         private const int Layers = 6;
@@ -1681,7 +1681,7 @@ internal sealed class BladeFx
         }
     }
 
-    private sealed class UltimateAura : UltimateEffect
+    private sealed class UltimateAura : MeshEffect
     {
         private const int Columns = 27;
         /// <summary>
@@ -1738,7 +1738,7 @@ internal sealed class BladeFx
         }
     }
 
-    private sealed class HolographicGuard : UltimateEffect
+    private sealed class HolographicGuard : MeshEffect
     {
         private const int Columns = 41;
         private const int Rows = 12;
@@ -1852,7 +1852,7 @@ internal sealed class BladeFx
         }
     }
 
-    private sealed class DashSilk : UltimateEffect
+    private sealed class DashSilk : MeshEffect
     {
         private const int Steps = 12;
         private const int Rows = 4;
@@ -1907,7 +1907,7 @@ internal sealed class BladeFx
         }
     }
 
-    private sealed class EvolutionPulse : UltimateEffect
+    private sealed class EvolutionPulse : MeshEffect
     {
         private const int Columns = 33;
         private const int Rows = 5;

@@ -221,10 +221,10 @@ public sealed class Plugin : BasePlugin
         // through the native path untouched.
         if (!IsBlade(__instance) || __1 <= 0 || __3 || __5 || __0 == null)
             return true;
-        var guard = BladeTick.Get(__instance);
+        var fighter = BladeTick.Get(__instance);
         // With no fighter attached, the hit applies normally. A false result from ShouldTakeDamage
         // cancels it.
-        return guard?.ShouldTakeDamage(__0, __2, __1) ?? true;
+        return fighter?.ShouldTakeDamage(__0, __2, __1) ?? true;
     }
 
     [HarmonyPostfix, HarmonyPatch(typeof(CharDataMoveSpeed), nameof(CharDataMoveSpeed.ClientGetMoveSpeed))]
@@ -248,8 +248,8 @@ public sealed class Plugin : BasePlugin
     [HarmonyPrefix, HarmonyPatch(typeof(GatekeeperCharacterMovement), nameof(GatekeeperCharacterMovement.Move), typeof(Vector3), typeof(float))]
     public static void ApplyBladeGhostVelocity(GatekeeperCharacterMovement __instance, ref Vector3 __0, float __1)
     {
-        if (BladeFighter.GhostMovers.TryGetValue(__instance.GetInstanceID(), out var guard))
-            __0 = guard.GhostVelocity(__0, __1 > 0 ? __1 : Time.deltaTime);
+        if (BladeFighter.GhostMovers.TryGetValue(__instance.GetInstanceID(), out var fighter))
+            __0 = fighter.GhostVelocity(__0, __1 > 0 ? __1 : Time.deltaTime);
     }
     /// <summary>
     /// This records health before the hit only while ghost or ultimate tracing is active. The -1
@@ -278,7 +278,7 @@ public sealed class Plugin : BasePlugin
     }
     // Blade never inherits the Hybrid template's death-avoiding passive.
     [HarmonyPrefix, HarmonyPatch(typeof(HybridMain), "CanAvoidDeathByPassive", MethodType.Getter)]
-    public static bool UseNativeHybridDeathPassive(HybridMain __instance, ref bool __result)
+    public static bool RefuseHybridDeathPassiveForBlade(HybridMain __instance, ref bool __result)
     {
         if (!IsBlade(__instance.Manager)) return true;
         __result = false;
@@ -377,9 +377,9 @@ public sealed class Plugin : BasePlugin
         if (Application.version != "1.2.0.30") {
             log.LogWarning($"Blade expects Gatekeeper 1.2.0.30, running {Application.version}. The hero was not registered."); return;
         }
-        string d = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
-        content = new BladeContent(Path.Combine(d, "assets"));
-        rig = new BladeRig(Path.Combine(d, "assets", "blade.rig"));
+        string directory = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+        content = new BladeContent(Path.Combine(directory, "assets"));
+        rig = new BladeRig(Path.Combine(directory, "assets", "blade.rig"));
         BindCombatSettings();
         AddComponent<BladeTick>();
         // Only the patch attributes declared in this class and in UltimateMovePatches are applied.
